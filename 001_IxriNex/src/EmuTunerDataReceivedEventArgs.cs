@@ -1,0 +1,27 @@
+using System;
+using System.Net.Sockets;
+
+namespace IxriNex
+{
+    /// <summary>
+    /// Event arguments for data received from an EMU tuner connection.
+    /// </summary>
+    public class EmuTunerDataReceivedEventArgs : EventArgs
+    {
+        private readonly string _receivedData;
+        public string ReceivedData => _receivedData;
+        
+        private readonly TcpClient _sourceClient;
+        public TcpClient SourceClient => _sourceClient;
+
+        /// <summary>
+        /// The TcpClient is the connection the text came from, so a handler can reply on that same
+        /// client.
+        /// </summary>
+        public EmuTunerDataReceivedEventArgs(string data, TcpClient client)
+        {
+            _receivedData = data;
+            _sourceClient = client;
+        }
+    }
+}
