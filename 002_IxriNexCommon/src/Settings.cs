@@ -103,7 +103,7 @@ public static class Settings
 
     /// Returns the DarkMode value from the settings file on disk without loading the full config.
     /// Safe to call before Initialize(). Returns false if file not found.
-    public static bool PeekDarkMode(int instance)
+    public static bool PeekDarkMode(int instance = 0)
     {
         try
         {
@@ -161,7 +161,7 @@ public static class Settings
     /// <summary>
     /// Valid antennas for this controller, comma-separated (e.g. "ANT1" or "ANT1,ANT2").
     /// </summary>
-    public static string ValidAntennas { get; set; } = "ANT1";
+    public static string ValidAntennas { get { return _validAntennas; } set { _validAntennas = value; } }
 
     private static string _preferredRadioSerial = "";
     private static string _ampSerialNumber = "2-50/18-0100";

@@ -1,0 +1,2 @@
+// Logger and Settings are static, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
