@@ -58,6 +58,8 @@ public static class Settings
     public static string ControllerAltBridgeIpAddress { get { return _controllerAltBridgeIpAddress; } set { _controllerAltBridgeIpAddress = value; } }
     public static string AmplifierName { get { return _ampName; } set { _ampName = value ?? "PG-XL"; } }
     public static string TunerName { get { return _tunerName; } set { _tunerName = value ?? "TG-XL"; } }
+    public static bool TcpMultiplexServerEnable { get { return _TcpSharingServerEnable; } set { _TcpSharingServerEnable = value; } }
+    public static int TcpMultiplexListenPort { get { return _tcpSharingListenPort; } set { _tcpSharingListenPort = value; } }
     public static int TcpSharingMaxConnections { get { return _tcpSharingMaxConnections; } set { _tcpSharingMaxConnections = value; } }
     public static string TcpSharingTargetHost { get { return _tcpSharingTargetHost; } set { _tcpSharingTargetHost = value ?? "192.168.111.8"; } }
     public static int TcpSharingRequestTimeoutMs { get { return _tcpSharingRequestTimeoutMs; } set { _tcpSharingRequestTimeoutMs = value; } }

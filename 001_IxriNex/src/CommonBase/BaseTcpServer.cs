@@ -49,7 +49,7 @@ namespace IxriNex.CommonBase
 
         protected abstract string GetServerTypePrefix();
 
-        protected virtual LogLevel GetStartLogLevel() => LogLevel.Informational;
+        protected virtual LogLevel GetStartLogLevel() => LogLevel.Info;
         protected virtual LogLevel GetClientConnectionLogLevel() => LogLevel.Verbose;
 
         protected virtual string? GetConnectionBanner() => null;
@@ -335,7 +335,7 @@ namespace IxriNex.CommonBase
         {
             switch (level)
             {
-                case LogLevel.Laughable:
+                case LogLevel.Ludicrous:
                     Logger.LogLudicrous(_sourceName, message);
                     break;
                 case LogLevel.Plaid:
@@ -344,7 +344,7 @@ namespace IxriNex.CommonBase
                 case LogLevel.Verbose:
                     Logger.LogVerbose(_sourceName, message);
                     break;
-                case LogLevel.Informational:
+                case LogLevel.Info:
                     Logger.LogInfo(_sourceName, message);
                     break;
                 case LogLevel.Error:

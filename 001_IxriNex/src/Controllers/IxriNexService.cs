@@ -661,7 +661,8 @@ namespace IxriNex.Controllers
 
                Logger.LogVerbose(MethodName, $"HttpListener started on port {port}.");
             }
-            catch (HttpListenerException ex) when (ex.ErrorCode == 183 || ex.ErrorCode == 32)
+            // 98 is Linux's EADDRINUSE, where the listener reports the socket error.
+            catch (HttpListenerException ex) when (ex.ErrorCode == 183 || ex.ErrorCode == 32 || ex.ErrorCode == 98)
             {
                Logger.LogVerbose(MethodName, $"Port {port} busy, trying {port - 1}...");
                httpListener?.Close();
@@ -1060,6 +1061,15 @@ namespace IxriNex.Controllers
                await StopBridge();
                apiTokenSource = null;
                bridge = null;
+            }
+
+            // No start passes an expired trial without a license; the next radio heard is checked again.
+            if (!licenseValid && TrialPeriodDaysLeftIsZero)
+            {
+               Logger.LogVerbose(MethodName, "Trial expired and no valid license, bridge not started.");
+               discovery?.ClearDiscoveredRadios();
+               State = BridgeState.AwaitingLicenseConfirmation;
+               return;
             }
 
             State = BridgeState.Starting;

@@ -1,5 +1,4 @@
 using la;
-using IxriNex.APP;
 using IxriNex.Common;
 using IxriNex.Helpers;
 using IxriNex.RADIO;
@@ -133,7 +132,7 @@ public class InterlockTuner : InterlockBase
                                   $"{la.pf.kG()}{meterUnreg.MinValue}{la.pf.kg()}{meterUnreg.MaxValue}{la.pf.kH()}{meterUnreg.Units}";
                 meterUnreg.SequenceKey = reqNum;
                 meterUnreg.CommandSentAt = DateTime.UtcNow;
-                RegisterOneWaySequence(reqNum, HandleRequestMeterBlockingReply, reqMeter);
+                RegisterCommandLifeCycle(reqNum, HandleRequestMeterBlockingReply, reqMeter);
                 Logger.LogLudicrous(_className, $"{la.pf.kh()}{meterUnreg.MeterAlias}{la.pf.kI()}{reqNum}");
 
                 // Spaces requests one second apart, so two meters take about two seconds;

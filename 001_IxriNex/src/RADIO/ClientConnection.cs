@@ -8,11 +8,7 @@ namespace IxriNex.RADIO
 	public class ClientConnection
 	{
 		private static int AllClientCount = 0;
-		/// <summary>
-		/// Static, so every instance shares one flag and it holds whatever the most recent
-		/// connection set.
-		/// </summary>
-		private static bool isLocal = false;
+		private readonly bool isLocal;
 
 		private readonly int thisClientId;
 		private readonly TcpClient Tc;

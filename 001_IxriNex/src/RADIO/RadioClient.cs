@@ -103,6 +103,11 @@ public class RadioClient : DisposableBase
 
     public InterlockBase Interlock => interlock;
 
+    /// <summary>
+    ///     False once the client was stopped or gave up reconnecting.
+    /// </summary>
+    public bool IsRunning => isRunning;
+
     public Task RegistrationCompleted => registrationCompletion.Task;
 
     public bool Verbose
@@ -388,7 +393,9 @@ public class RadioClient : DisposableBase
     /// </summary>
     public void Stop()
     {
-        if (!isRunning)
+        // Also releases a client whose loop already ended (disconnected or given up); only one
+        // never started or already stopped has nothing to release.
+        if (clientLoopTask == null)
         {
             return;
         }
@@ -435,6 +442,7 @@ public class RadioClient : DisposableBase
         interlock = null;
 
         isConnected = false;
+        clientLoopTask = null;
 
         // Stop also disposes this client, so it can't be started again.
         base.Dispose();
@@ -578,20 +586,6 @@ public class RadioClient : DisposableBase
 
                         // no matter what, don't allow requests through
                         if (trimmedLine.StartsWith(AdvancedLookups.s("CommandPrefix"),
-                                StringComparison.InvariantCultureIgnoreCase))
-                        {
-                            allow = false;
-                        }
-
-                        // no matter what, don't allow replies through
-                        if (trimmedLine.StartsWith(AdvancedLookups.s("Response Prefix"),
-                                StringComparison.InvariantCultureIgnoreCase))
-                        {
-                            allow = false;
-                        }
-
-                        // no matter what, don't allow status messages through
-                        if (trimmedLine.StartsWith(AdvancedLookups.s("Status Prefix"),
                                 StringComparison.InvariantCultureIgnoreCase))
                         {
                             allow = false;
@@ -748,13 +742,14 @@ public class RadioClient : DisposableBase
             // including a session that connected and later dropped. A successful connect sets the
             // count back to 0.
             connectFailureCount++;
-            // After RETRY_LIMIT (3) failed attempts in a row, the loop reports Disconnected and
-            // stops for good. Only another Start can resume it.
+            // After RETRY_LIMIT (3) failed attempts in a row, the loop stops for good and then
+            // reports Disconnected, so listeners see IsRunning false. Only another Start can
+            // resume it.
             if (connectFailureCount >= RETRY_LIMIT)
             {
+                isRunning = false;
                 RaiseRadioConnectionStatusChanged(ConnectionStatus.Disconnected,
                     SourceOfStatusData.FromRadio);
-                isRunning = false;
                 break;
             }
 

@@ -17,7 +17,7 @@ namespace IxriNex.TGXL
 		protected override EmuTunerDataReceivedEventArgs CreateDataReceivedEventArgs(string data, TcpClient client)
 			=> new EmuTunerDataReceivedEventArgs(data, client);
 
-		protected override string GetServerTypePrefix() => TgBar;
+		protected override string GetServerTypePrefix() => "EMU TUNER TCP Server";
 
 		/// <summary>
 		/// Banner sent to each tuner client on connect, built from the configured firmware version.

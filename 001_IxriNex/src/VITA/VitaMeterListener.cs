@@ -117,12 +117,12 @@ public sealed class VitaMeterListener : IDisposable
 
                     switch (header.PacketType)
                     {
-                        case VitaPacketType.ExtensionData:
-                        case VitaPacketType.ExtensionDataWithStream:
+                        case VitaPacketType.ExtensionWithoutStreamId:
+                        case VitaPacketType.ExtensionWithStreamId:
                             DecodeMeterData(buffer, payloadOffset, payloadLen);
                             break;
-                        case VitaPacketType.ExtensionContext:
-                        case VitaPacketType.ExtensionContextWithStream:
+                        case VitaPacketType.ContextWithoutStreamId:
+                        case VitaPacketType.ContextWithStreamId:
                             DecodeMeterContext(buffer, payloadOffset, payloadLen);
                             break;
                     }

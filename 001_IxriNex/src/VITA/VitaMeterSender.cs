@@ -362,14 +362,14 @@ public class VitaMeterSender : IDisposable
         firstWord |= 0x30000000;
 
         // This bit marks the class ID field as present.
-        if (header.HasClassId)
+        if (header.C)
             firstWord |= 0x08000000; // C field present
 
         // Packet count (4 bits)
         firstWord |= (uint)((_sequenceCount & 0x0F) << 16);
 
         // Packet size (16 bits)
-        firstWord |= header.PacketSizeWords & 0xFFFF;
+        firstWord |= header.PacketSizeWords & 0xFFFFu;
 
         // Convert to big-endian
         var firstWordBytes = BitConverter.GetBytes(firstWord);

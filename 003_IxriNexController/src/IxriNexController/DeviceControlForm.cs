@@ -360,55 +360,55 @@ public class DeviceControlForm : Form
             // bottom-left, 17 bottom-right.
             if (onTop && onLeft)
             {
-                m.Result = 13;
+                m.Result = (nint)13;
                 return;
             }
 
             if (onTop && onRight)
             {
-                m.Result = 14;
+                m.Result = (nint)14;
                 return;
             }
 
             if (onBottom && onLeft)
             {
-                m.Result = 16;
+                m.Result = (nint)16;
                 return;
             }
 
             if (onBottom && onRight)
             {
-                m.Result = 17;
+                m.Result = (nint)17;
                 return;
             }
 
             // Codes 10 left, 11 right, 12 top, 15 bottom.
             if (onLeft)
             {
-                m.Result = 10;
+                m.Result = (nint)10;
                 return;
             }
 
             if (onRight)
             {
-                m.Result = 11;
+                m.Result = (nint)11;
                 return;
             }
 
             if (onTop)
             {
-                m.Result = 12;
+                m.Result = (nint)12;
                 return;
             }
 
             if (onBottom)
             {
-                m.Result = 15;
+                m.Result = (nint)15;
                 return;
             }
 
             // Everything else is client area, so the panels receive their own mouse input.
-            m.Result = 1;
+            m.Result = (nint)1;
             return;
         }
 

@@ -449,7 +449,7 @@ namespace IxriNex.Plugins.Elecraft
             }
 
             var readings = _status.GetMeterReadings();
-            var meterData = new MeterDataEventArgs(readings, _status.GetBeingShutDown(), PluginId);
+            var meterData = new MeterDataEventArgs(readings, _status.GetStatus().IsPttActive, PluginId);
             MeterDataAvailable?.Invoke(this, meterData);
         }
 

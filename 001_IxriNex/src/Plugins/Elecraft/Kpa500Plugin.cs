@@ -192,8 +192,8 @@ namespace IxriNex.Plugins.Elecraft
 
             Logger.LogInfo(TAG, "StopAsync - Releasing PTT for safety");
 
-            // Cleared before the meter publish below, so that final event reports connected only
-            // from IsConnected and not from a lingering connection-lost flag.
+            // Cleared before the meter publish below, so that final event shows the amplifier
+            // released (RX, zero readings) rather than the last live readings.
             _stateManager?.ClearConnectionLost();
 
             OnMeterDataAvailable();
@@ -483,11 +483,8 @@ namespace IxriNex.Plugins.Elecraft
                 return;
 
             var readings = _stateManager.GetMeterReadings();
-            // Readings are still marked connected while the connection-lost flag is set, so
-            // widgets keep showing the meter until that flag is cleared.
-            bool isConnected = _stateManager.IsConnected || _stateManager.ConnectionLost;
 
-            var args = new MeterDataEventArgs(readings, isConnected, PluginId);
+            var args = new MeterDataEventArgs(readings, _stateManager.GetStatusData().IsPttActive, PluginId);
             MeterDataAvailable?.Invoke(this, args);
         }
         

@@ -138,4 +138,24 @@ public class IxriNexPiGpioConfiguration : IxriNex.Plugins.Core.IPluginConfigurat
     public IxriNexPiGpioConfiguration()
     {
     }
+
+    /// <summary>
+    /// A configuration with what the plugin's settings entry holds in its CustomSettings:
+    /// "OutputMappings" (output name to GpioAction name) and "PttWatchdogMs", as JsonElements read
+    /// from the settings file; a missing key keeps the default. The Bridge copies the entry's
+    /// common fields onto it.
+    /// </summary>
+    public static IxriNexPiGpioConfiguration FromCustomSettings(System.Collections.Generic.Dictionary<string, object> customSettings)
+    {
+        IxriNexPiGpioConfiguration config = new IxriNexPiGpioConfiguration();
+        if (customSettings?.TryGetValue(nameof(OutputMappings), out object mappings) == true)
+        {
+            config.OutputMappings = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>((System.Text.Json.JsonElement)mappings);
+        }
+        if (customSettings?.TryGetValue(nameof(PttWatchdogMs), out object watchdogMs) == true)
+        {
+            config.PttWatchdogMs = ((System.Text.Json.JsonElement)watchdogMs).GetInt32();
+        }
+        return config;
+    }
 }

@@ -232,7 +232,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
         if (ptt)
         {
             // Fire 15 immediately, then start watchdog
-            SendOutputState(GpioPlugConst.Output_Amp_Ptt, 15);
+            SendOutputState(GpioAction.AmpPtt, 15);
             // The first value goes out at once rather than waiting one full watchdog period. The
             // timer then repeats the same value every PttWatchdogMs.
             _pttWatchdogTimer?.Start();
@@ -242,23 +242,23 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
             // The timer is stopped before the zero is sent, so a later tick does not re-raise the
             // pin after release.
             _pttWatchdogTimer?.Stop();
-            SendOutputState(GpioPlugConst.Output_Amp_Ptt, 0);
+            SendOutputState(GpioAction.AmpPtt, 0);
         }
     }
 
     public void SetAmpOperateMode(bool operate)
     {
-        SendOutputState(GpioPlugConst.Output_Amp_OperateMode, operate ? 1 : 0);
+        SendOutputState(GpioAction.AmpOperate, operate ? 1 : 0);
     }
 
     public void SetTunerInline(bool inline)
     {
-        SendOutputState(GpioPlugConst.Output_Akt_Inline, inline ? 1 : 0);
+        SendOutputState(GpioAction.TunerInline, inline ? 1 : 0);
     }
 
     public void SetTunerTune(bool tuning)
     {
-        SendOutputState(GpioPlugConst.Output_Akt_Tune, tuning ? 1 : 0);
+        SendOutputState(GpioAction.TunerTune, tuning ? 1 : 0);
     }
 
     public void SetFrequencyHz(int frequencyHz)
@@ -273,12 +273,12 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
 
     public void SetClientsConnected(bool connected)
     {
-        SendOutputState(GpioPlugConst.Output_Clients_Online, connected ? 1 : 0);
+        SendOutputState(GpioAction.ClientsConnected, connected ? 1 : 0);
     }
 
     public void SetAmpWakeup(bool active)
     {
-        SendOutputState(GpioPlugConst.Output_Amp_Wakeup, active ? 1 : 0);
+        SendOutputState(GpioAction.AmpWakeup, active ? 1 : 0);
     }
 
     #endregion
@@ -293,7 +293,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
     {
         if (_isPttActive)
         {
-            SendOutputState(GpioPlugConst.Output_Amp_Ptt, 15);
+            SendOutputState(GpioAction.AmpPtt, 15);
         }
     }
 

@@ -15,12 +15,12 @@ namespace IxriNex.Plugins.PiGpio
     /// Includes a background reader that receives and logs responses from pigpiod.
     /// Exposes connection state changes for UI components that need to know when hardware is available.
     /// </summary>
-    internal class PiGpioTcpConnection : IDisposable
+    internal class IxriNexPiGpioClient : IDisposable
     {
         /// <summary>
         /// Prefix for every log line written by this class.
         /// </summary>
-        private const string CLASS_NAME = nameof(PiGpioTcpConnection);
+        private const string CLASS_NAME = nameof(IxriNexPiGpioClient);
         private readonly CancellationToken appExitToken;
         private TcpClient tcpClient;
         private NetworkStream stream;
@@ -39,13 +39,13 @@ namespace IxriNex.Plugins.PiGpio
         /// <summary>
         /// Event fired when the connection state changes (connected/disconnected).
         /// </summary>
-        public event Action<PluginConnectionState>? ConnectionStateChanged;
+        public event Action<PluginConnectionState>? StateChanged;
 
         // === Connection state ===
         public PluginConnectionState ConnectionState { get; private set; }
 
         /// <summary>
-        /// Fires ConnectionStateChanged only on an actual change, so repeated calls with the same
+        /// Fires StateChanged only on an actual change, so repeated calls with the same
         /// state (as HandleDisconnect makes from both the catch blocks and the end of the reader)
         /// raise one event. Handlers run on the calling thread, which is often the reconnect loop.
         /// </summary>
@@ -54,7 +54,7 @@ namespace IxriNex.Plugins.PiGpio
             if (ConnectionState != state)
             {
                 ConnectionState = state;
-                ConnectionStateChanged?.Invoke(state);
+                StateChanged?.Invoke(state);
             }
         }
 
@@ -73,7 +73,7 @@ namespace IxriNex.Plugins.PiGpio
             }
         }
 
-        public PiGpioTcpConnection(CancellationToken appExitToken)
+        public IxriNexPiGpioClient(CancellationToken appExitToken)
         {
             this.appExitToken = appExitToken;
         }
@@ -81,11 +81,11 @@ namespace IxriNex.Plugins.PiGpio
         /// <summary>
         /// Connect to pigpiod and start the reconnection loop.
         /// </summary>
-        public async Task Connect(string host, int port)
+        public async Task ConnectAsync(string host, int port)
         {
-            // A second Connect while the loop is enabled is ignored, so the host and port of the
-            // first call stay in use. After Disconnect or Dispose the flag is false, so calling
-            // Connect again starts a new loop.
+            // A second ConnectAsync while the loop is enabled is ignored, so the host and port of the
+            // first call stay in use. After CancelAllReconnection or Dispose the flag is false, so calling
+            // ConnectAsync again starts a new loop.
             if (reconnectEnabled)
                 return;
 
@@ -97,7 +97,7 @@ namespace IxriNex.Plugins.PiGpio
             Task.Run(ReconnectLoop);
         }
 
-        public void Disconnect()
+        public void CancelAllReconnection()
         {
             reconnectEnabled = false;
             HandleDisconnect();
@@ -106,7 +106,7 @@ namespace IxriNex.Plugins.PiGpio
         /// <summary>
         /// Send a command to pigpiod via TCP.
         /// </summary>
-        public Task<bool> SendCommand(string command)
+        public Task<bool> SendWhenConnectedAsync(string command)
         {
             // Each command is terminated with Consts.NEWLINE, so one call sends exactly one
             // command line.
@@ -148,10 +148,10 @@ namespace IxriNex.Plugins.PiGpio
         }
 
         /// <summary>
-        /// Same as SendCommand, but it also logs the outgoing command and logs a socket-level
+        /// Same as SendWhenConnectedAsync, but it also logs the outgoing command and logs a socket-level
         /// IOException with the inner SocketException's message.
         /// </summary>
-        public bool SendCommandSync(string command)
+        public bool SendImmediate(string command)
         {
             var data = Encoding.UTF8.GetBytes(command + Consts.NEWLINE);
 
@@ -197,7 +197,7 @@ namespace IxriNex.Plugins.PiGpio
         private async Task ReconnectLoop()
         {
             // Each pass connects once and then awaits the reader until the link drops. The loop
-            // then retries until Disconnect, Dispose or app exit clears the condition.
+            // then retries until CancelAllReconnection, Dispose or app exit clears the condition.
             while (reconnectEnabled && !appExitToken.IsCancellationRequested)
             {
                 try
@@ -392,7 +392,7 @@ namespace IxriNex.Plugins.PiGpio
             reconnectEnabled = false;
             CloseConnection();
             // Dropping the subscribers means no state change raised after disposal reaches them.
-            ConnectionStateChanged = null;
+            StateChanged = null;
         }
     }
 }
