@@ -12,7 +12,7 @@ public class DiscoveryTests
     private static async Task Send(string serial, string ip = "127.0.0.1")
     {
         using var udp = new UdpClient();
-        await udp.SendAsync(Encoding.UTF8.GetBytes($"V1.0.0.0 discover Radio ip={ip} port=4992 serial={serial} nickname=N-{serial}"), "239.255.0.25", 5000);
+        await udp.SendAsync(Encoding.UTF8.GetBytes($"V1.0.0.0 discover Radio ip={ip} port=4992 serial={serial} nickname=N-{serial}"), "127.0.0.1", 5000);
     }
 
     private static async Task<T> Within<T>(BlockingCollection<T> items)

@@ -143,7 +143,7 @@ internal sealed class ServiceRun : IAsyncDisposable
     public async Task<string> Discover(string serial, string ip = "127.0.0.1", int port = 4992)
     {
         using (var udp = new UdpClient())
-            await udp.SendAsync(Encoding.UTF8.GetBytes($"V1.0.0.0 discover Radio ip={ip} port={port} serial={serial} nickname=Bench callsign=N0CALL"), "239.255.0.25", 5000);
+            await udp.SendAsync(Encoding.UTF8.GetBytes($"V1.0.0.0 discover Radio ip={ip} port={port} serial={serial} nickname=Bench callsign=N0CALL"), "127.0.0.1", 5000);
 
         for (var deadline = DateTime.UtcNow.AddSeconds(5); ; await Task.Delay(100))
         {
