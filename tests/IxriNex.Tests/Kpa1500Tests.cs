@@ -128,7 +128,11 @@ public class Kpa1500Tests
             device.WaitFor("^ON1;");
             Next(amp, s => s.OperateState == AmpOperateState.Operate);
             Next(tuner, s => s.OperateState == TunerOperateState.Inline);
-            Assert.Equal(2, manager.GetAmplifierPlugin()!.GetDeviceData()["Antenna"]);
+            // The antenna reply comes later in the poll than operate and inline.
+            var plugin = manager.GetAmplifierPlugin()!;
+            for (var until = DateTime.UtcNow.AddSeconds(5); !Equals(plugin.GetDeviceData().GetValueOrDefault("Antenna"), 2) && DateTime.UtcNow < until;)
+                await Task.Delay(20);
+            Assert.Equal(2, plugin.GetDeviceData()["Antenna"]);
 
             // The plugin's own "^FR14200;" (set, never answered) is still waiting at the server,
             // yet the reply to the second client's "^FR;" reaches that client.

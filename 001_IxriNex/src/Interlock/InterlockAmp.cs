@@ -18,9 +18,11 @@ namespace IxriNex.Interlock
 
         /// <summary>
         /// Set through TrySetResult from the dictionary handler, the poll loop and the catch
-        /// blocks, so the first result wins and later calls are ignored.
+        /// blocks, so the first result wins and later calls are ignored. Its waiters (the amplifier's
+        /// client loop, which then stays in its read loop, and the tuner interlock) run on their own
+        /// threads, so one cannot keep the other from resuming.
         /// </summary>
-        private readonly TaskCompletionSource<bool> _meterRegistrationCompleted = new();
+        private readonly TaskCompletionSource<bool> _meterRegistrationCompleted = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         private const int MeterRegistrationTimeoutSeconds = 60;
 
