@@ -289,11 +289,8 @@ public class ServiceTests
     [Fact]
     public async Task RadioLinkLostForGood_IsReportedOnce()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
         Settings.RadioIpAddress = "127.0.0.1";
-        Settings.RadioPortTCP = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Settings.RadioPortTCP = RadioSideTests.FreePort();
         using var cts = new CancellationTokenSource();
         var bridge = new Bridge(cts.Token);
         bridge.Initialize();
