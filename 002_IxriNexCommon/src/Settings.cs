@@ -26,6 +26,10 @@ public static class Settings
     
     private static readonly string _moduleName = typeof(Settings).Name;
     private static FileSystemWatcher? _configWatcher = null;
+    // Held by a reload from the watcher and by each save, so a save waits for a reload still
+    // reading the file and writes what it brought in instead of the values from before it.
+    private static readonly object _configFileLock = new();
+    private static string _lastSavedJson = string.Empty;
 
     public static string RadioHashFileName { get { return HASHFILENAME;} }
     public static string TrialCodePrefix { get { return TRIAL_CODE_PREFIX; } }
@@ -299,8 +303,8 @@ public static class Settings
     }
 
     /// <summary>
-    /// Reloads the settings each time the file changes. A single save can raise Changed more than
-    /// once, so LoadConfig may run several times for one write. Calling this again while a watcher
+    /// Reloads the settings each time the file changes to other than this process's last save. A
+    /// single write can raise Changed more than once, so LoadConfig may run several times for it. Calling this again while a watcher
     /// exists does nothing.
     /// </summary>
     public static void StartConfigWatcher(int instance)
@@ -322,7 +326,11 @@ public static class Settings
                 {
                     // Runs on a FileSystemWatcher thread, so the fields can change while other
                     // threads read them.
-                    LoadConfig(instance, false);
+                    // The file as this process last saved it holds nothing newer than memory;
+                    // loading it would undo what was set after that save.
+                    lock (_configFileLock)
+                        if (ReadFileWithRetry(_configFileFQN) != _lastSavedJson)
+                            LoadConfig(instance, false);
                 }
                 catch (Exception ex)
                 {
@@ -351,8 +359,9 @@ public static class Settings
 
     /// <summary>
     /// Reads the file and retries after a 100 ms pause on IOException, which covers the file still
-    /// being held open by the writer. Up to 3 tries inside the loop, then one more outside it whose
-    /// exception reaches the caller.
+    /// being held open by the writer, or on text that is not whole JSON yet, which is what a reader
+    /// meets on systems that let it read while the writer is still writing. Up to 3 tries inside
+    /// the loop, then one more outside it whose exception reaches the caller.
     /// </summary>
     private static string ReadFileWithRetry(string filePath)
     {
@@ -363,9 +372,13 @@ public static class Settings
         {
             try
             {
-                return File.ReadAllText(filePath);
+                string text = File.ReadAllText(filePath);
+                using (JsonDocument.Parse(text, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }))
+                {
+                }
+                return text;
             }
-            catch (IOException ex) when (attempt < MAX_RETRIES)
+            catch (Exception ex) when ((ex is IOException || ex is JsonException) && attempt < MAX_RETRIES)
             {
                 Logger.LogVerbose(_moduleName, $"File read attempt {attempt} failed, retrying: {ex.Message}");
                 System.Threading.Thread.Sleep(RETRY_DELAY_MS);
@@ -379,10 +392,11 @@ public static class Settings
 
     /// <summary>
     /// Builds a ConfigData from the current values and overwrites the whole settings file. The
-    /// watcher sees this write and reloads, so every save is followed by a load of the same values.
+    /// watcher sees this write and leaves it unloaded while the file holds just what was saved.
     /// </summary>
     public static void SaveConfig(int instance)
     {
+        Monitor.Enter(_configFileLock);
         try
         {
             // CRITICAL: Safety check to prevent saving to wrong directory
@@ -493,9 +507,9 @@ public static class Settings
 
             string json = JsonSerializer.Serialize(configData, options);
             // The file is overwritten in place, not swapped in from a temporary file; a reader
-            // that catches it half written fails to parse and goes through the backup path in
-            // LoadConfig.
+            // that catches it half written reads it again (ReadFileWithRetry).
             File.WriteAllText(_configFileFQN, json);
+            _lastSavedJson = json;
             Logger.LogInfo(_moduleName, "Configuration saved.");
         }
         catch (UnauthorizedAccessException)
@@ -509,6 +523,10 @@ public static class Settings
         catch (Exception e)
         {
             Logger.LogError(_moduleName, "Error saving configuration file: " + e.Message);
+        }
+        finally
+        {
+            Monitor.Exit(_configFileLock);
         }
     }
 

@@ -11,8 +11,7 @@ public class CommonTests
     public void Settings_SaveThenLoad_KeepsValuesAndHeardList()
     {
         const int instance = 97;
-        if (Directory.Exists(InstanceFolder(instance)))
-            Directory.Delete(InstanceFolder(instance), true);
+        PrivateFolder.Empty();
         Settings.Initialize(instance);
         Settings.StopConfigWatcher();
         try

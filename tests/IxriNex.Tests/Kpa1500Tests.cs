@@ -180,19 +180,20 @@ public class Kpa1500Tests
     }
 
     [Fact]
-    public async Task SharingServer_RoutesRepliesToTheirClient_AndEndsAnUnansweredRequest()
+    public async Task SharingServer_TakesClientsWhileTheDeviceIsUp_RoutesRepliesToThem_AndEndsUnansweredRequests()
     {
-        var device = new TcpListener(IPAddress.Loopback, 0);
-        device.Start();
+        int devicePort = RadioSideTests.FreePort();
         int port = RadioSideTests.FreePort();
-        using var server = new TcpMultiplexServer(port, "127.0.0.1", ((IPEndPoint)device.LocalEndpoint).Port, 5, 300,
+        using var server = new TcpMultiplexServer(port, "127.0.0.1", devicePort, 5, 300,
             true, 10, 100, 10000, null, null, 5, 150, null, true, 50, 2000, CancellationToken.None);
         server.Start();
+        // Without the device a client's connect is refused, as its connect to the device would be.
+        await Assert.ThrowsAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
+        var device = new TcpListener(IPAddress.Loopback, devicePort);
+        device.Start();
         using var upstream = await device.AcceptTcpClientAsync();
-        using var a = new TcpClient();
-        using var b = new TcpClient();
-        await a.ConnectAsync(IPAddress.Loopback, port);
-        await b.ConnectAsync(IPAddress.Loopback, port);
+        using var a = await ConnectAsync(port);
+        using var b = await ConnectAsync(port);
 
         await a.GetStream().WriteAsync("^OS;"u8.ToArray());
         Assert.Equal("^OS;", await ReadRepliesAsync(upstream, 1));
@@ -210,7 +211,44 @@ public class Kpa1500Tests
         Assert.Equal("^FL;", await ReadRepliesAsync(upstream, 1));
         await upstream.GetStream().WriteAsync("^FL00;"u8.ToArray());
         Assert.Equal("^FL00;", await ReadRepliesAsync(b, 1));
+
+        // a polls on while the device answers nothing, past the 300 ms; once the device answers
+        // again, b's next ask gets its own reply at once.
+        for (int poll = 0; poll < 7; poll++)
+        {
+            await Task.Delay(100);
+            await a.GetStream().WriteAsync("^OS;"u8.ToArray());
+            Assert.Equal("^OS;", await ReadRepliesAsync(upstream, 1));
+        }
+        await upstream.GetStream().WriteAsync("^OS1;"u8.ToArray());
+        Assert.Equal("^OS1;", await ReadRepliesAsync(a, 1));
+        await b.GetStream().WriteAsync("^OS;"u8.ToArray());
+        Assert.Equal("^OS;", await ReadRepliesAsync(upstream, 1));
+        await upstream.GetStream().WriteAsync("^OS0;"u8.ToArray());
+        Assert.Equal("^OS0;", await ReadRepliesAsync(b, 1));
+
+        // The device gone, clients are closed and a new one is refused.
         device.Stop();
+        upstream.Close();
+        Assert.Equal(0, await a.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+        await Assert.ThrowsAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
+    }
+
+    private static async Task<TcpClient> ConnectAsync(int port)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(5); ; await Task.Delay(20))
+        {
+            var client = new TcpClient();
+            try
+            {
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                return client;
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline)
+            {
+                client.Dispose();
+            }
+        }
     }
 
     [Fact]

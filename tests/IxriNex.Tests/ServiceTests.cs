@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -13,16 +15,30 @@ namespace IxriNex.Tests;
 
 /// <summary>
 /// The private CommonApplicationData/IxriNex that tests/run mounts (a tmpfs); emptied so each test
-/// starts as a first run. Refuses to touch a folder that is not such a mount.
+/// starts as a first run, with the static Settings as the program starts them: their defaults and
+/// no file watcher. Refuses to touch a folder that is not such a mount.
 /// </summary>
 internal static class PrivateFolder
 {
     public static readonly string Path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IxriNex");
+    private static (FieldInfo Field, object Value)[] settingsAtStart;
+
+    /// <summary>
+    /// Reads the static Settings fields when the tests are loaded, before any test runs.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void ReadSettingsAtStart() =>
+        settingsAtStart = typeof(Settings).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            .Where(f => !f.IsInitOnly && !f.IsLiteral).Select(f => (f, f.GetValue(null))).ToArray();
 
     public static void Empty()
     {
         if (!File.ReadLines("/proc/mounts").Any(line => line.Split(' ') is [_, var point, "tmpfs", ..] && point == Path))
             throw new InvalidOperationException("Run through tests/run: " + Path + " is not a private tmpfs.");
+
+        Settings.StopConfigWatcher();
+        foreach (var (field, value) in settingsAtStart)
+            field.SetValue(null, value is System.Collections.IList list ? Activator.CreateInstance(field.FieldType, list) : value);
 
         foreach (var directory in Directory.GetDirectories(Path))
             Directory.Delete(directory, true);
@@ -176,8 +192,6 @@ internal sealed class ServiceRun : IAsyncDisposable
         socket.Abort();
         await host.StopAsync();
         host.Dispose();
-        // Settings is static: radios heard in this run would stay listed for later tests.
-        Settings.RadioHeardList = string.Empty;
     }
 }
 
@@ -268,10 +282,14 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task SettingsFileEdit_IsLoadedWhileRunning()
+    public async Task SettingsFileEdit_IsLoadedWhileRunning_AlsoAfterStopAndStart()
     {
         await using var run = await ServiceRun.StartAsync();
         await run.Reaches("BridgeConfigured");
+        await run.Send("Stop");
+        await run.Pushed("CoolingDown");
+        await run.Send("Stop");
+        Assert.Equal("Starting", (await run.Send("Start")).State);
         try
         {
             // Written in place, as an editor saves it.

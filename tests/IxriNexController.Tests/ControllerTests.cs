@@ -80,7 +80,7 @@ public sealed class ControllerTests
     }
 
     [Fact]
-    public void MainWindowShowsTheBridgeStateSendsCommandsAndShowsTheLinkFailing()
+    public void MainWindowShowsTheBridgeStateSendsCommandsAndShowsTheLinkFailingWithoutTheOldState()
     {
         using var window = new C();
         var (listener, _) = Listen(Settings.ControllerPort);
@@ -101,6 +101,7 @@ public sealed class ControllerTests
         Wait(server.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None));
         listener.Stop();
         WaitFor(() => Field<Label>(window, "_link").ForeColor == Color.Red);
+        Assert.Equal("", bridge.Text);
         window.Close();
     }
 

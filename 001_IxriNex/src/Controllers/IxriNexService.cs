@@ -1185,6 +1185,7 @@ namespace IxriNex.Controllers
                }
 
                await StartBridge();
+               Settings.StartConfigWatcher(logFile);
                return new WsCommandResponse() { Command = request.Command, State = BridgeState.Starting.ToString() };
 
             case BridgeState.Stop:

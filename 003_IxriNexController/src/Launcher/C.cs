@@ -139,6 +139,8 @@ internal sealed class C : Form
             if (_closing.IsCancellationRequested)
                 return;
             ShowLink(ConnectionState.Failed);
+            // The bridge state shown is only ever the one given on the current link.
+            _bridge.Text = string.Empty;
             await Task.Delay(2000);
         }
     }

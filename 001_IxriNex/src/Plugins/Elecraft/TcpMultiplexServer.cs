@@ -16,8 +16,9 @@ namespace IxriNex.Controllers
     /// client sends is one request (a ClientRequest) and goes to the device as it is; each reply
     /// ("^OS1;") goes to the oldest waiting request that expects its prefix ("^OS"), priority
     /// requests first, and from there to that request's client. A request nothing answers ends
-    /// when its time is up; replies nobody waits for are dropped. Clients are served only while
-    /// the device link is up and are closed when it drops.
+    /// when its time is up or when its client sends the same again; replies nobody waits for are
+    /// dropped. Clients can connect only while the device link is up and are closed when it drops,
+    /// so a client's own connect tells it whether the device can be reached.
     /// </summary>
     public class TcpMultiplexServer : IDisposable
     {
@@ -101,10 +102,8 @@ namespace IxriNex.Controllers
                 return;
             _cts = CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken);
             _listener = new TcpListener(_listenAddress == null ? IPAddress.Any : IPAddress.Parse(_listenAddress), _listenPort);
-            _listener.Start(_listenBacklog);
             _upstreamTask = UpstreamLoopAsync(_cts.Token);
-            _acceptTask = AcceptLoopAsync(_cts.Token);
-            Logger.LogInfo(ModuleName, $"Listening on port {_listenPort} for device {_upstreamHost}:{_upstreamPort}");
+            Logger.LogInfo(ModuleName, $"Listening on port {_listenPort} while device {_upstreamHost}:{_upstreamPort} is connected");
         }
 
         public async Task Stop()
@@ -206,7 +205,13 @@ namespace IxriNex.Controllers
             await SendUpstreamAsync(text, () =>
             {
                 lock (_pending)
+                {
+                    // A client asking the same again has given up on its earlier ask (a poll the
+                    // device let pass while it was off); left waiting, that ask would take the reply
+                    // to the next client's and push every later reply back by one.
+                    _pending.RemoveAll(p => p.Client == client && requests.Any(r => r.BatchText == p.BatchText));
                     _pending.AddRange(requests);
+                }
             });
             foreach (var request in requests)
                 _ = request.StartTimeoutTask(EndRequest);
@@ -254,6 +259,8 @@ namespace IxriNex.Controllers
                         await tcp.ConnectAsync(_upstreamHost, _upstreamPort, token).AsTask()
                             .WaitAsync(TimeSpan.FromMilliseconds(_upstreamConnectTimeoutMs), token);
                         _upstream = tcp.GetStream();
+                        _listener!.Start(_listenBacklog);
+                        _acceptTask = AcceptLoopAsync(token);
                         delay = _reconnectDelayMs;
                         Logger.LogInfo(ModuleName, $"Connected to device {_upstreamHost}:{_upstreamPort}");
                         if (_upstreamConnectCommand != null)
@@ -269,6 +276,7 @@ namespace IxriNex.Controllers
                 if (_upstream != null)
                 {
                     _upstream = null;
+                    _listener!.Stop();
                     CloseClients();
                     Logger.LogInfo(ModuleName, "Device link lost, clients closed");
                 }
