@@ -329,7 +329,7 @@ public static class Settings
                     // The file as this process last saved it holds nothing newer than memory;
                     // loading it would undo what was set after that save.
                     lock (_configFileLock)
-                        if (ReadFileWithRetry(_configFileFQN) != _lastSavedJson)
+                        if (!File.Exists(_configFileFQN) || File.ReadAllText(_configFileFQN) != _lastSavedJson)
                             LoadConfig(instance, false);
                 }
                 catch (Exception ex)
