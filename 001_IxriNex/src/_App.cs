@@ -20,8 +20,8 @@ namespace IxriNex
         /// Display names reuse the App constants so text shown for a value always matches the
         /// WHOAMI strings.
         /// </summary>
-        [Display(Name = App.WHOAMI_AMP)] AMP,
-        [Display(Name = App.WHOAMI_TUNER)] TUNER,
+        [Display(Name = App.WHOAMI_AMP)] AMP = 1,
+        [Display(Name = App.WHOAMI_TUNER)] TUNER = 2,
         [Display(Name = "BOTH")] BOTH = 3,
     }
 }

@@ -489,10 +489,11 @@ namespace IxriNex.Common
             try
             {
                 // The pattern IxriNex_*.log excludes the live IxriNex.log. Files are sorted newest first
-                // by creation time.
+                // by the rotation time in their names; a rotated file keeps the live log's creation
+                // time, so that time does not tell them apart.
                 var allFiles = Directory.GetFiles(dir, "IxriNex_*.log")
                     .Select(f => new FileInfo(f))
-                    .OrderByDescending(f => f.CreationTime)
+                    .OrderByDescending(f => f.Name, StringComparer.Ordinal)
                     .ToList();
 
                 // Everything from index MaxRotatedFiles onward is deleted, e.g. 5 keeps the five

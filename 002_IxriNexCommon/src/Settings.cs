@@ -465,6 +465,7 @@ public static class Settings
             configData.KeyAmpDuringTuneCarrier = _keyAmpDuringTuneCarrier;
             configData.KeyAmpViaTCP = _keyAmpViaTCP;
             configData.LogMultiplexTrafficFromEMU = _logMultiplexTrafficFromEMU;
+            configData.OptionConnectByIpEnable = _optionConnectByIpEnable;
             configData.PluginConfigurations = _pluginConfigurations;
             configData.LogViewerWidth = LogViewerWidth;
             configData.LogViewerHeight = LogViewerHeight;
@@ -657,10 +658,7 @@ public static class Settings
             _amplifierBrand = config.AmplifierBrand;
             _keyAmpDuringTuneCarrier = config.KeyAmpDuringTuneCarrier;
             _keyAmpViaTCP = config.KeyAmpViaTCP;
-            // This reads TcpMultiplexServerEnable, not the LogMultiplexTrafficFromEMU key, so the
-            // stored value of that key never comes back on load and the flag follows the sharing
-            // server switch.
-            _logMultiplexTrafficFromEMU = config.TcpMultiplexServerEnable; // Default to tunerServerEnabled if not in config
+            _logMultiplexTrafficFromEMU = config.LogMultiplexTrafficFromEMU;
             _optionConnectByIpEnable = config.OptionConnectByIpEnable;
             _OBEcompleted = config.OBEcompleted;
             _trialDaysLeft = config.TrialDaysLeft;

@@ -14,9 +14,16 @@ public class CommonTests
         PrivateFolder.Empty();
         Settings.Initialize(instance);
         Settings.StopConfigWatcher();
+        string file = Path.Combine(InstanceFolder(instance), "SettingsConfig.json");
         try
         {
-            Assert.True(File.Exists(Path.Combine(InstanceFolder(instance), "SettingsConfig.json")));
+            Assert.True(File.Exists(file));
+            // Set in the file only, as the program has no setter for it.
+            var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!;
+            json["OptionConnectByIpEnable"] = true;
+            File.WriteAllText(file, json.ToJsonString());
+            Settings.LoadConfig(instance, false);
+            Settings.LogMultiplexTrafficFromEMU = true;
             Settings.PreferredRadioSerial = "1234-5678";
             Settings.ValidAntennas = "ANT1,ANT2";
             Settings.AddRadioToHeardList("1234-5678", "Shack", "N0CALL", instance);
@@ -28,6 +35,9 @@ public class CommonTests
 
             Assert.Equal("1234-5678", Settings.PreferredRadioSerial);
             Assert.Equal("ANT1,ANT2", Settings.ValidAntennas);
+            Assert.True(Settings.OptionConnectByIpEnable);
+            Assert.True(Settings.LogMultiplexTrafficFromEMU);
+            Assert.False(Settings.TcpMultiplexServerEnable);
             var heard = Assert.Single(Settings.GetRadioHeardList());
             Assert.Equal("Shack", heard.Nickname);
             // An empty plugin list is migrated to the default amplifier-and-tuner entry.
@@ -116,6 +126,42 @@ public class CommonTests
         {
             Logger.SetLogLevel(LogLevel.Info);
             Directory.Delete(InstanceFolder(instance), true);
+        }
+    }
+
+    /// <summary>
+    /// Rotation keeps the newest rotated files by the time in their names; each rotated file keeps
+    /// the live log's creation time, older than the files here made afterwards.
+    /// </summary>
+    [Fact]
+    public void Logger_RotationKeepsTheNewestRotatedFiles()
+    {
+        const int instance = 96;
+        string folder = InstanceFolder(instance);
+        if (Directory.Exists(folder))
+            Directory.Delete(folder, true);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "LoggerConfig.json"), "{\"MaxLogFileSizeBytes\": 20000, \"MaxRotatedFiles\": 2}");
+        Logger.Initialize(instance);
+        try
+        {
+            foreach (var day in new[] { "03", "02", "01" })
+            {
+                File.WriteAllText(Path.Combine(folder, $"IxriNex_202001{day}_000000.log"), day);
+                Thread.Sleep(20);
+            }
+
+            Logger.LogInfo("Bridge", new string('x', 20000));
+            Logger.LogInfo("Bridge", "after rotation");
+
+            var kept = Directory.GetFiles(folder, "IxriNex_*.log").Select(Path.GetFileName).Order().ToList();
+            Assert.Equal(2, kept.Count);
+            Assert.Equal("IxriNex_20200103_000000.log", kept[0]);
+            Assert.Contains(new string('x', 20000), File.ReadAllText(Path.Combine(folder, kept[1])));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
         }
     }
 }

@@ -21,14 +21,10 @@ public class PiGpioTests
         return lines;
     }
 
-    /// <summary>
-    /// The client reports Connected just before it takes the stream, hence the short wait after.
-    /// </summary>
     private static async Task WaitConnected(IGpioOutputPlugin gpio)
     {
         for (int i = 0; i < 500 && gpio.ConnectionState != PluginConnectionState.Connected; i++)
             await Task.Delay(10);
-        await Task.Delay(50);
     }
 
     [Fact]
@@ -77,5 +73,41 @@ public class PiGpioTests
         await manager.StopAllAsync();
         Assert.Equal(["INFO ptt ", "INFO online "], await ReadUntil(box2, "INFO online "));
         listener.Stop();
+    }
+
+    /// <summary>
+    /// A handler of the Connected state can send at once; stopped and started again while the box
+    /// refuses connections, the plugin keeps one reconnect loop, so the box gets one connection.
+    /// </summary>
+    [Fact]
+    public async Task ConnectedHandlerSends_AndStopThenStartKeepsOneLoop()
+    {
+        int port = RadioSideTests.FreePort();
+        var gpio = new IxriNexPiGpioPlugin(CancellationToken.None);
+        await gpio.InitializeAsync(new IxriNexPiGpioConfiguration { IpAddress = "127.0.0.1", Port = port, OutputMappings = new() { ["online"] = GpioAction.ClientsConnected } }, default);
+        gpio.ConnectionStateChanged += (_, e) =>
+        {
+            if (e.CurrentState == PluginConnectionState.Connected)
+                gpio.SetClientsConnected(true);
+        };
+        await gpio.StartAsync();
+        await Task.Delay(300);
+        await gpio.StopAsync();
+        await gpio.StartAsync();
+
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        try
+        {
+            using var client = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(["PLAY online 1 "], await ReadUntil(new StreamReader(client.GetStream()), "PLAY online 1 "));
+            await Task.Delay(1000);
+            Assert.False(listener.Pending());
+        }
+        finally
+        {
+            gpio.Dispose();
+            listener.Stop();
+        }
     }
 }

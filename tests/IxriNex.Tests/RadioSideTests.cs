@@ -122,10 +122,11 @@ public class RadioSideTests
     /// <summary>
     /// Under the stand-in strings the Bridge's amplifier client is not named like its meters'
     /// interlock alias, so this client takes that alias as its name; the radio answers each meter
-    /// request with a meter number.
+    /// request with a meter number. Disconnected and started again, the client reports each radio
+    /// event once.
     /// </summary>
     [Fact]
-    public async Task MeterRegistration_GivesListAndVitaSenderEncodesReading()
+    public async Task MeterRegistration_GivesListAndVitaSenderEncodesReading_AndRestartReportsOnce()
     {
         var radio = new TcpListener(IPAddress.Loopback, 0);
         radio.Start();
@@ -135,6 +136,9 @@ public class RadioSideTests
         var client = new RadioClient(la.pf.aJ(), cts.Token);
         var meterList = new TaskCompletionSource<MeterListChangedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.MeterListChanged += (_, e) => meterList.TrySetResult(e);
+        int frequencyReports = 0;
+        var frequency = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.RadioTXFrequencyChanged += (_, _) => { Interlocked.Increment(ref frequencyReports); frequency.TrySetResult(); };
         using var sender = new VitaMeterSender(cts.Token);
         TcpClient link = null;
         try
@@ -168,6 +172,16 @@ public class RadioSideTests
             Assert.Equal(packet.Length / 4, header.PacketSizeWords);
             // 100 W is 50 dBm, 6400 with 7 fraction bits.
             Assert.Equal((uint.Parse(power.MeterId) << 16) | 6400, (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(packet, header.HeaderLengthBytes)));
+
+            client.DisconnectFromRadio();
+            link.Dispose();
+            client.Start("127.0.0.1", port);
+            link = await radio.AcceptTcpClientAsync(cts.Token).AsTask().WaitAsync(Wait);
+            await WriteLineAsync(link.GetStream(), AdvancedLookups.s("Status Prefix") + "1" + AdvancedLookups.s("Separator1") +
+                AdvancedLookups.s("InterlockStatusObject") + " " + AdvancedLookups.s("InterlockTxFrequencyKey") + "=7.074000");
+            await frequency.Task.WaitAsync(Wait);
+            await Task.Delay(200);
+            Assert.Equal(1, frequencyReports);
         }
         finally
         {
@@ -176,4 +190,49 @@ public class RadioSideTests
             radio.Stop();
         }
     }
+
+    [Fact]
+    public void MeterListReply_ReadsEveryIdWithOrWithoutFilter()
+    {
+        var meters = MeterListParser.ParseMeterListResponse("RM;12Isrc;K2#12Inam;FWD#13Isrc;K2#do#14Isrc;K2", null);
+        Assert.Equal(["12", "13"], meters.Keys.Order());
+        Assert.Equal("FWD", meters["12"].Name);
+        Assert.Empty(MeterListParser.ParseMeterListResponse("RM;", "K2"));
+    }
+
+    /// <summary>
+    /// A meter packet with both timestamps in its header gives one sample per payload word, and an
+    /// SWR sample is read with 7 fraction bits.
+    /// </summary>
+    [Fact]
+    public async Task VitaListener_SkipsTimestampsAndScalesSwr()
+    {
+        int port = FreePort();
+        using var cts = new CancellationTokenSource();
+        using var listener = new VitaMeterListener(port, cts.Token);
+        var samples = new List<MeterSample>();
+        listener.MeterSampleReceived += (_, sample) => { lock (samples) samples.Add(sample); };
+        listener.Start();
+        using var radio = new UdpClient();
+
+        // A context packet without stream id; size 0 means the whole datagram.
+        await radio.SendAsync(Words(0x4000_0000u).Concat(Encoding.ASCII.GetBytes("7.TX.0.unit=SWR")).ToArray(), "127.0.0.1", port);
+        for (var deadline = DateTime.UtcNow.AddSeconds(5); !listener.CurrentContexts.ContainsKey(7) && DateTime.UtcNow < deadline;)
+            await Task.Delay(20);
+
+        // Type 3 (stream id), TSI 1 and TSF 2: stream id, integer and fractional timestamp, one sample.
+        await radio.SendAsync(Words(0x3060_0006u, 0x8800_0000u, 0x6553_F100u, 0x0000_0001u, 0x2345_6789u, (7u << 16) | 192u), "127.0.0.1", port);
+        for (var deadline = DateTime.UtcNow.AddSeconds(5); samples.Count == 0 && DateTime.UtcNow < deadline;)
+            await Task.Delay(20);
+        await Task.Delay(200);
+
+        lock (samples)
+        {
+            var sample = Assert.Single(samples);
+            Assert.Equal(7, sample.MeterId);
+            Assert.Equal(1.5, sample.EngineeringValue);
+        }
+    }
+
+    private static byte[] Words(params uint[] words) => words.SelectMany(w => BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)w))).ToArray();
 }

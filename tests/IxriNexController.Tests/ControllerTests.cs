@@ -62,7 +62,9 @@ public sealed class ControllerTests
         var server = Wait(accepted);
         typeof(DeviceControlForm).GetField("_webSocket", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, client);
         typeof(DeviceControlForm).GetMethod("ReceiveLoop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [client, CancellationToken.None]);
-        Wait(Send(server, new WsDeviceControlConfig { Devices = [new() { DeviceId = "amp", Definition = new() { Elements = [new() { Label = "Power", Command = "P1", ResponseKey = "P" }], FanControl = new() } }] }));
+        // With the definitions of 100 more devices, longer than the window's 8 KB receive buffer.
+        Wait(Send(server, new WsDeviceControlConfig { Devices = [new() { DeviceId = "amp", Definition = new() { Elements = [new() { Label = "Power", Command = "P1", ResponseKey = "P" }], FanControl = new() } },
+            .. Enumerable.Range(0, 100).Select(i => new WsDeviceControlConfigEntry { DeviceId = "other" + i, Definition = new() { Elements = [new() { Label = "Power", Command = "P1", ResponseKey = "P" }] } })] }));
         Wait(Send(server, new WsDeviceData { Devices = [new() { DeviceId = "amp", DeviceName = "Amp", Data = new() { ["P"] = "0", ["FN"] = "2" } }] }));
 
         var panel = WaitFor(() => form.Controls.OfType<DeviceSectionPanel>().FirstOrDefault(p => p.Visible));

@@ -185,9 +185,11 @@ namespace IxriNex.CommonBase
 
                     LogAtLevel(GetClientConnectionLogLevel(), $"{GetServerTypePrefix()} - Accepted new client connection from {IPEndPointExtensions.GetIP(client.Client.RemoteEndPoint)}");
 
+                    // A client gone before its banner still gets its handler, whose cleanup
+                    // closes and unregisters it.
                     var banner = GetConnectionBanner();
                     if (banner != null)
-                        await writer.WriteLineAsync(banner);
+                        try { await writer.WriteLineAsync(banner); } catch (IOException) { }
 
                     _tasks.Add(Task.Run(() => HandleClientAsync(client), _emuToken));
                 }

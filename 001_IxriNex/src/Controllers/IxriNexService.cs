@@ -695,7 +695,10 @@ namespace IxriNex.Controllers
             {
                HttpListenerContext context = await httpListener!.GetContextAsync().WaitAsync(cts.Token);
 
-               if (!context.Request.IsWebSocketRequest)
+               // A browser always names the page that opens a socket in Origin; this API serves
+               // no pages, so such a request comes from another site and is refused. The
+               // controller sends no Origin.
+               if (!context.Request.IsWebSocketRequest || context.Request.Headers["Origin"] != null)
                {
                   context.Response.StatusCode = 400;
                   context.Response.Close();
@@ -714,12 +717,14 @@ namespace IxriNex.Controllers
                {
                   case "/api/data":
                      _wsSocketsFeed.TryAdd(clientId, socket);
+                     _wsSendLocks.TryAdd(clientId, new SemaphoreSlim(1, 1));
                      var feedTask = Task.Run(() => DataFeedWebSocketProcessClientAsync(socket, clientId, cts.Token), cts.Token);
                      _wsActiveTasks.TryAdd(clientId, feedTask);
                      break;
 
                   case "/api/events":
                      _wsSocketsEvents.TryAdd(clientId, socket);
+                     _wsSendLocks.TryAdd(clientId, new SemaphoreSlim(1, 1));
                      var eventTask = Task.Run(() => EventFeedWebSocketProcessClientAsync(socket, clientId, cts.Token), cts.Token);
                      _wsActiveTasks.TryAdd(clientId, eventTask);
                      break;
@@ -792,7 +797,7 @@ namespace IxriNex.Controllers
                   var response = await HandleCommandAsync(request, ct);
                   var respPayload = WsMessageSerializer.Serialize(response);
                   var respBytes = Encoding.UTF8.GetBytes(respPayload);
-                  await socket.SendAsync(new ArraySegment<byte>(respBytes), WebSocketMessageType.Text, true, ct);
+                  await SendToSpecificClientAsync(id, socket, respBytes, ct);
                }
             }
          }
@@ -811,6 +816,9 @@ namespace IxriNex.Controllers
          finally
          {
             TeardownWebSocketClient(id, _wsSocketsFeed);
+
+            if (_wsSendLocks.TryRemove(id, out var feedSemaphore))
+               feedSemaphore.Dispose();
          }
       }
 
@@ -833,7 +841,7 @@ namespace IxriNex.Controllers
                {
                   var payload = WsMessageSerializer.Serialize(meterConfig);
                   byte[] bytes = Encoding.UTF8.GetBytes(payload);
-                  await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct);
+                  await SendToSpecificClientAsync(id, socket, bytes, ct);
                }
             }
 
@@ -845,7 +853,7 @@ namespace IxriNex.Controllers
                {
                   var payload = WsMessageSerializer.Serialize(txFrequency);
                   byte[] bytes = Encoding.UTF8.GetBytes(payload);
-                  await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct);
+                  await SendToSpecificClientAsync(id, socket, bytes, ct);
                }
             }
 
@@ -874,6 +882,9 @@ namespace IxriNex.Controllers
          finally
          {
             TeardownWebSocketClient(id, _wsSocketsEvents);
+
+            if (_wsSendLocks.TryRemove(id, out var eventSemaphore))
+               eventSemaphore.Dispose();
          }
       }
 
@@ -1152,7 +1163,7 @@ namespace IxriNex.Controllers
             {
                if (kvp.Value.State == WebSocketState.Open)
                {
-                  await kvp.Value.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                  await SendToSpecificClientAsync(kvp.Key, kvp.Value, bytes, CancellationToken.None);
                }
             }
             catch (WebSocketException)
@@ -1345,7 +1356,7 @@ namespace IxriNex.Controllers
             {
                if (kvp.Value.State == WebSocketState.Open)
                {
-                  await kvp.Value.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                  await SendToSpecificClientAsync(kvp.Key, kvp.Value, bytes, CancellationToken.None);
                }
             }
             catch (WebSocketException)

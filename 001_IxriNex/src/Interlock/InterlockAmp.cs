@@ -107,9 +107,9 @@ namespace IxriNex.Interlock
                         DateTime deadline = DateTime.UtcNow.AddSeconds(60.0);
                         while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
                         {
-                            // Counts every registered meter of this interlock, including ones
-                            // registered earlier, hence >= rather than ==.
-                            int num5 = _meterRegistry.Values.Count((e) => e.InterlockAlias == _whoAmI && e.IsRegistered);
+                            // Counts only the meters requested above, so meters registered
+                            // earlier cannot complete the wait for the ones still pending.
+                            int num5 = list.Count((e) => e.IsRegistered);
                             if (num5 >= expected)
                             {
                                 _meterRegistrationCompleted.TrySetResult(result: true);

@@ -151,7 +151,8 @@ public class InterlockTuner : InterlockBase
                     // about 1200 checks.
                     while (DateTime.UtcNow < w && !ct.IsCancellationRequested)
                     {
-                        int r = _meterRegistry.Values.Count(e => e.InterlockAlias == _interlockName && e.IsRegistered);
+                        // Only the meters requested above count, not ones registered earlier.
+                        int r = unregMeters.Count(e => e.IsRegistered);
                         if (r >= expectedRegistrations)
                         {
                             _meterRegistrationCompleted.TrySetResult(true);

@@ -101,8 +101,16 @@ public class PluginManager : IDisposable
             throw new InvalidOperationException(la.pf.Hv() + pluginId + la.pf.fR());
         }
 
-        // Initialize the plugin
-        await plugin.InitializeAsync(configuration, _cancellationToken);
+        // Initialize the plugin; one that fails is disposed, as it is tracked nowhere
+        try
+        {
+            await plugin.InitializeAsync(configuration, _cancellationToken);
+        }
+        catch
+        {
+            plugin.Dispose();
+            throw;
+        }
 
         // Subscribe to plugin events
         SubscribeToPluginEvents(plugin);
@@ -110,6 +118,14 @@ public class PluginManager : IDisposable
         // Register specialized interfaces
         lock (_lock)
         {
+            // Dispose ran while the plugin was initializing and found nothing to tear down.
+            if (_disposed)
+            {
+                UnsubscribeFromPluginEvents(plugin);
+                plugin.Dispose();
+                return;
+            }
+
             // A plugin is added to the list even when its ID is already present, while the keyed
             // maps below overwrite, so loading the same ID twice leaves two list entries but one
             // map entry per role.

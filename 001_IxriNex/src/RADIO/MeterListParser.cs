@@ -117,7 +117,7 @@ namespace IxriNex.RADIO
 			}
 			MeterListItem item = null;
 			// skip the prefix
-			radiometerlist = radiometerlist.Substring(5);
+			radiometerlist = radiometerlist.Substring(3);
 			// Each '#' separated part is one field of one meter, shaped like "<id>I<tag>;<value>".
 			string[] parts = radiometerlist.Split('#');
 
@@ -260,9 +260,7 @@ namespace IxriNex.RADIO
 										break;
 								} // end outer switch
 							}
-							// Needs a non null filter; a null filter throws here once a well
-							// formed field is read.
-							if (filter.Length > 0 && item.Src == filter)
+							if (!string.IsNullOrEmpty(filter) && item.Src == filter)
 							{
 								metersDict[meter_id.ToString()] = item;
 							}

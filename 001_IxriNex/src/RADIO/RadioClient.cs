@@ -309,6 +309,19 @@ public class RadioClient : DisposableBase
             return;
         }
 
+        // A loop that gave up or was disconnected leaves its timers, token registration and
+        // interlock subscriptions; they are released once the loop has ended, before new ones
+        // are made.
+        if (clientLoopTask != null)
+        {
+            try { clientLoopTask.Wait(TimeSpan.FromSeconds(5)); } catch { }
+            SubscribeEvents(false);
+            try { pingStartDelayCts?.Cancel(); } catch { }
+            tokenRegistration.Dispose();
+            pingTimer?.Dispose();
+            meterTimer?.Dispose();
+        }
+
         isRunning = true;
         strIpAddress = ipAddress;
         intPort = port;
@@ -903,15 +916,14 @@ public class RadioClient : DisposableBase
     {
         if (suppressNextToast)
         {
+            // Only the next toast is dropped; later ones go out again.
+            suppressNextToast = false;
             return;
         }
 
         var ctypeCommand =
             $"{AdvancedLookups.s("ToastMessagePrefix1")}{msg}{AdvancedLookups.s("ToastMessagePostfix1")}";
         SendCommandToRadio(ctypeCommand);
-        // Runs only when no suppression was set, so the flag is already false. A toast that was
-        // suppressed leaves the flag set, which blocks every later toast until
-        // SuppressNextToastMessage(false) is called.
         suppressNextToast = false;
     }
 

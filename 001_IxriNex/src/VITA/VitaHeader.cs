@@ -122,6 +122,13 @@ public class VitaHeader
             classId = ((ulong) ouiClass << 32) | classCode;
         }
 
+        // The timestamps follow: a 4-byte integer one when TSI (bits 23-22) is set and an 8-byte
+        // fractional one when TSF (bits 21-20) is set.
+        if (((w0 >> 22) & 0x3u) != 0u)
+            offset += 4;
+        if (((w0 >> 20) & 0x3u) != 0u)
+            offset += 8;
+
         return new VitaHeader
         {
             PacketType = packetType,

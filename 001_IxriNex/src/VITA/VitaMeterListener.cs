@@ -212,8 +212,8 @@ public sealed class VitaMeterListener : IDisposable
             MeterContext mc = _contexts.GetOrAdd(meterId, id => new MeterContext { MeterId = id });
             // Source and ordinal taken from the key are only written when still unset, so the
             // first key seen for an id wins unless an explicit src or ordinal attribute overwrites
-            // it later.
-            if (keyParts.Length >= 2 && string.IsNullOrEmpty(mc.Source)) mc.Source = keyParts[1];
+            // it later. A two-part key holds no source, only the attribute.
+            if (keyParts.Length >= 3 && string.IsNullOrEmpty(mc.Source)) mc.Source = keyParts[1];
             if (keyParts.Length >= 3 && mc.SourceOrdinal == 0 && TryParseInt(keyParts[2], out int ordinal))
                 mc.SourceOrdinal = ordinal;
             // The attribute is always the last key segment, so a two-part key such as "7.nam" is
@@ -327,11 +327,11 @@ public sealed class VitaMeterListener : IDisposable
     {
         if (string.IsNullOrEmpty(unit)) return null;
         // Values are scaled by a factor of 128 for dBm/dB meters
-        // (e.g. raw -13312 = -104 dBm) and by 1024 for SWR.
+        // (e.g. raw -13312 = -104 dBm) and for SWR.
         return unit.Trim().ToLowerInvariant() switch
         {
             "dbm" or "db" => raw / 128.0,        // dBm
-            "swr" or "vswr" => raw / 1024.0,
+            "swr" or "vswr" => raw / 128.0,
             _ => null,
         };
     }

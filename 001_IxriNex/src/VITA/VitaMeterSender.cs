@@ -332,9 +332,10 @@ public class VitaMeterSender : IDisposable
         try
         {
             // The socket is checked again because Stop may clear it while the packet is being
-            // built.
-            if (_udpSocket != null)
-                await _udpSocket.SendAsync(packetData, packetData.Length, _ipAddress, _packetCount);
+            // built; it is read once, so a Stop after the check cannot null it before the send.
+            var udpSocket = _udpSocket;
+            if (udpSocket != null)
+                await udpSocket.SendAsync(packetData, packetData.Length, _ipAddress, _packetCount);
         }
         catch (Exception e)
         {

@@ -37,6 +37,7 @@ public class DeviceControlForm : Form
     private          Label                                                                     _closeLabel;
     private          ToolTip?                                                                  _toolTip;
     private          ContextMenuStrip                                                          _contextMenu;
+    private          nint                                                                      _iconHandle; // from GetHicon, destroyed on close
     private const    int                                                                       MinWidthHorizontal = 60;  // minimum client width in horizontal mode
     private const    int                                                                       MinWidthVertical   = 150; // minimum client width in vertical mode
     private const    int                                                                       MinHeight          = 40;  // minimum client height
@@ -49,6 +50,8 @@ public class DeviceControlForm : Form
     private static extern bool ReleaseCapture();
     [DllImport("user32.dll")]
     private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint hIcon);
 
     protected override CreateParams CreateParams
     {
@@ -99,7 +102,7 @@ public class DeviceControlForm : Form
         MinimizeBox          = false;
         Width                = Settings.DeviceFormWidth is > 0 and var dw ? dw : 400;
         if(titleImage is not null)
-            Icon = Icon.FromHandle(((Bitmap)titleImage).GetHicon());
+            Icon = Icon.FromHandle(_iconHandle = ((Bitmap)titleImage).GetHicon());
 
         _titleLabel = new Label
         {
@@ -305,6 +308,9 @@ public class DeviceControlForm : Form
         _cancellationSource = null;
         _toolTip?.Dispose();
         _toolTip = null;
+        if (_iconHandle != 0)
+            DestroyIcon(_iconHandle);
+        _iconHandle = 0;
     }
 
     private void DeviceControlForm_Resize(object? sender, EventArgs e)
@@ -489,6 +495,8 @@ public class DeviceControlForm : Form
     private async Task ReceiveLoop(ClientWebSocket ws, CancellationToken token)
     {
         var buffer = new byte[8192];
+        // A message longer than the buffer arrives in parts; they are gathered here until its end.
+        using var received = new MemoryStream();
         while (!token.IsCancellationRequested && ws.State == WebSocketState.Open)
         {
             // Each receive gets a 60 s idle limit, after which the loop ends and the reconnect
@@ -512,7 +520,12 @@ public class DeviceControlForm : Form
             if (result.MessageType != WebSocketMessageType.Text)
                 continue;
 
-            var json = Encoding.UTF8.GetString(buffer, 0, result.Count);
+            received.Write(buffer, 0, result.Count);
+            if (!result.EndOfMessage)
+                continue;
+
+            var json = Encoding.UTF8.GetString(received.GetBuffer(), 0, (int)received.Length);
+            received.SetLength(0);
             var message = WsMessageSerializer.Deserialize(json);
 
             if (message is WsDeviceData data)
@@ -530,6 +543,9 @@ public class DeviceControlForm : Form
         if (_messageLabel != null)
         {
             _messageLabel.Visible = false;
+            // Disposed with its font, or each reconnect's new label would stay in Controls.
+            _messageLabel.Dispose();
+            _messageLabel.Font.Dispose();
             _messageLabel         = null;
         }
 

@@ -34,6 +34,7 @@ namespace IxriNex.Plugins.PiGpio
         private string host = string.Empty;
         private int port;
         private bool reconnectEnabled;
+        private Task? reconnectLoop;
         private bool disposed;
 
         /// <summary>
@@ -85,16 +86,20 @@ namespace IxriNex.Plugins.PiGpio
         {
             // A second ConnectAsync while the loop is enabled is ignored, so the host and port of the
             // first call stay in use. After CancelAllReconnection or Dispose the flag is false, so calling
-            // ConnectAsync again starts a new loop.
+            // ConnectAsync again starts a new loop, once the earlier loop has ended: still in its
+            // delay, connect or reader step, it would otherwise see the flag set again and go on.
             if (reconnectEnabled)
                 return;
+
+            if (reconnectLoop != null)
+                await Task.WhenAny(reconnectLoop);
 
             this.host = host;
             this.port = port;
             this.reconnectEnabled = true;
 
             // Start the reconnect loop
-            Task.Run(ReconnectLoop);
+            reconnectLoop = Task.Run(ReconnectLoop);
         }
 
         public void CancelAllReconnection()
@@ -217,12 +222,11 @@ namespace IxriNex.Plugins.PiGpio
 
                     if (tcpClient.Connected)
                     {
+                        // The stream is assigned before Connected is reported, so a handler of the
+                        // Connected state can already send.
+                        stream = tcpClient.GetStream();
                         SetState(PluginConnectionState.Connected);
                         Logger.LogInfo(CLASS_NAME, $"TCP connected to {host}:{port}");
-
-                        // The stream is assigned only after Connected is reported, so IsConnected
-                        // and the send methods keep returning false until this point.
-                        stream = tcpClient.GetStream();
 
                         // Start the background reader
                         await StartReaderLoop();

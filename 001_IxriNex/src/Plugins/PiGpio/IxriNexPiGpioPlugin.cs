@@ -38,6 +38,9 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
     private IxriNexPiGpioConfiguration _playConfig;
     private System.Timers.Timer _pttWatchdogTimer;
     private bool _isPttActive;
+    // Held by a watchdog tick from its check to its send and by the release's send, so a tick
+    // cannot send its keyed value after the release value.
+    private readonly object _pttLock = new();
     private bool _isStopping;
     private bool _disposed;
 
@@ -242,7 +245,8 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
             // The timer is stopped before the zero is sent, so a later tick does not re-raise the
             // pin after release.
             _pttWatchdogTimer?.Stop();
-            SendOutputState(GpioAction.AmpPtt, 0);
+            lock (_pttLock)
+                SendOutputState(GpioAction.AmpPtt, 0);
         }
     }
 
@@ -291,9 +295,12 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
     /// </summary>
     private void OnPttWatchdogElapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
-        if (_isPttActive)
+        lock (_pttLock)
         {
-            SendOutputState(GpioAction.AmpPtt, 15);
+            if (_isPttActive)
+            {
+                SendOutputState(GpioAction.AmpPtt, 15);
+            }
         }
     }
 
