@@ -122,11 +122,11 @@ public class RadioSideTests
     /// <summary>
     /// Under the stand-in strings the Bridge's amplifier client is not named like its meters'
     /// interlock alias, so this client takes that alias as its name; the radio answers each meter
-    /// request with a meter number. Disconnected and started again, the client reports each radio
-    /// event once.
+    /// request with a meter number, but refuses the last one at first: disconnected and started
+    /// again, the client asks for that meter on the new link and reports each radio event once.
     /// </summary>
     [Fact]
-    public async Task MeterRegistration_GivesListAndVitaSenderEncodesReading_AndRestartReportsOnce()
+    public async Task MeterRegistration_GivesListAndVitaSenderEncodesReading_AndRestartRetriesAndReportsOnce()
     {
         var radio = new TcpListener(IPAddress.Loopback, 0);
         radio.Start();
@@ -143,17 +143,30 @@ public class RadioSideTests
         TcpClient link = null;
         try
         {
-            client.Start("127.0.0.1", port);
-            link = await radio.AcceptTcpClientAsync(cts.Token).AsTask().WaitAsync(Wait);
-            var stream = link.GetStream();
             var request = la.pf.kF();
-            for (int meterNumber = 40; meterNumber < 43; meterNumber++)
+            async Task AnswerMeterRequest(NetworkStream stream, string responseValue, int meterNumber)
             {
                 var text = await ReadUntilAsync(stream, request);
+                Assert.Contains(request, text);
                 var start = text.LastIndexOf(AdvancedLookups.s("CommandPrefix"), text.LastIndexOf(request)) + AdvancedLookups.s("CommandPrefix").Length;
                 var seq = text[start..].Split(AdvancedLookups.s("Separator1"))[0];
-                await WriteLineAsync(stream, AdvancedLookups.s("Response Prefix") + seq + AdvancedLookups.s("Separator1") + "0" + AdvancedLookups.s("Separator1") + meterNumber);
+                await WriteLineAsync(stream, AdvancedLookups.s("Response Prefix") + seq + AdvancedLookups.s("Separator1") + responseValue + AdvancedLookups.s("Separator1") + meterNumber);
             }
+
+            client.Start("127.0.0.1", port);
+            link = await radio.AcceptTcpClientAsync(cts.Token).AsTask().WaitAsync(Wait);
+            await AnswerMeterRequest(link.GetStream(), "0", 40);
+            await AnswerMeterRequest(link.GetStream(), "0", 41);
+            await AnswerMeterRequest(link.GetStream(), "1", 42);
+            // The client reads the replies once its registration wait is over.
+            for (var deadline = DateTime.UtcNow + Wait; client.Interlock.MeterRegistry.Values.Count(m => m.IsRegistered) < 2 && DateTime.UtcNow < deadline;)
+                await Task.Delay(50);
+
+            client.DisconnectFromRadio();
+            link.Dispose();
+            client.Start("127.0.0.1", port);
+            link = await radio.AcceptTcpClientAsync(cts.Token).AsTask().WaitAsync(Wait);
+            await AnswerMeterRequest(link.GetStream(), "0", 42);
 
             var meters = (await meterList.Task.WaitAsync(Wait)).MeterList;
             Assert.Equal(3, meters.Count);
@@ -173,10 +186,6 @@ public class RadioSideTests
             // 100 W is 50 dBm, 6400 with 7 fraction bits.
             Assert.Equal((uint.Parse(power.MeterId) << 16) | 6400, (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(packet, header.HeaderLengthBytes)));
 
-            client.DisconnectFromRadio();
-            link.Dispose();
-            client.Start("127.0.0.1", port);
-            link = await radio.AcceptTcpClientAsync(cts.Token).AsTask().WaitAsync(Wait);
             await WriteLineAsync(link.GetStream(), AdvancedLookups.s("Status Prefix") + "1" + AdvancedLookups.s("Separator1") +
                 AdvancedLookups.s("InterlockStatusObject") + " " + AdvancedLookups.s("InterlockTxFrequencyKey") + "=7.074000");
             await frequency.Task.WaitAsync(Wait);

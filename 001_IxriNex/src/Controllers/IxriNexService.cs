@@ -716,15 +716,15 @@ namespace IxriNex.Controllers
                switch (requestPath)
                {
                   case "/api/data":
-                     _wsSocketsFeed.TryAdd(clientId, socket);
                      _wsSendLocks.TryAdd(clientId, new SemaphoreSlim(1, 1));
+                     _wsSocketsFeed.TryAdd(clientId, socket);
                      var feedTask = Task.Run(() => DataFeedWebSocketProcessClientAsync(socket, clientId, cts.Token), cts.Token);
                      _wsActiveTasks.TryAdd(clientId, feedTask);
                      break;
 
                   case "/api/events":
-                     _wsSocketsEvents.TryAdd(clientId, socket);
                      _wsSendLocks.TryAdd(clientId, new SemaphoreSlim(1, 1));
+                     _wsSocketsEvents.TryAdd(clientId, socket);
                      var eventTask = Task.Run(() => EventFeedWebSocketProcessClientAsync(socket, clientId, cts.Token), cts.Token);
                      _wsActiveTasks.TryAdd(clientId, eventTask);
                      break;

@@ -78,10 +78,10 @@ namespace IxriNex.Interlock
             base.SafeSendCtypeMsgToRadio4992($"{la.pf.kD()}{_ipEmuAddress}{la.pf.kd()}{Settings.PgxlPort}{la.pf.kE()}{StringExtensions.QuoteIfNeeded(Settings.AmpSerialNumber)}{la.pf.ke()}");
             try
             {
-                // Snapshot of meters still unregistered; meters already registered are not sent
-                // again. If none are left, expected is 0 and the poll below reports true on its
-                // first check.
-                List<MeterDefinition> list = _meterRegistry.Values.Where((MeterDefinition e) => e.InterlockAlias == _whoAmI && e.IsUnregistered).ToList();
+                // Snapshot of meters still unregistered, also ones refused or left unanswered on
+                // an earlier link; meters already registered are not sent again. If none are
+                // left, expected is 0 and the poll below reports true on its first check.
+                List<MeterDefinition> list = _meterRegistry.Values.Where((MeterDefinition e) => e.InterlockAlias == _whoAmI && !e.IsRegistered).ToList();
                 int expected = list.Count;
                 foreach (MeterDefinition meter in list)
                 {

@@ -119,7 +119,7 @@ public class InterlockTuner : InterlockBase
             }
 
             //request meter registrations one after another
-            List<MeterDefinition> unregMeters = _meterRegistry.Values.Where(e => e.InterlockAlias == _interlockName && e.IsUnregistered).ToList();
+            List<MeterDefinition> unregMeters = _meterRegistry.Values.Where(e => e.InterlockAlias == _interlockName && !e.IsRegistered).ToList();
             // Zero when every meter is already registered, in which case the watcher below
             // completes on its first check.
             int expectedRegistrations = unregMeters.Count;
