@@ -82,7 +82,7 @@ public class Kpa500Tests
         }
     }
 
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         var until = DateTime.UtcNow + Timeout;
         while (!condition())

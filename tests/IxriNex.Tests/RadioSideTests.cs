@@ -226,13 +226,11 @@ public class RadioSideTests
 
         // A context packet without stream id; size 0 means the whole datagram.
         await radio.SendAsync(Words(0x4000_0000u).Concat(Encoding.ASCII.GetBytes("7.TX.0.unit=SWR")).ToArray(), "127.0.0.1", port);
-        for (var deadline = DateTime.UtcNow.AddSeconds(5); !listener.CurrentContexts.ContainsKey(7) && DateTime.UtcNow < deadline;)
-            await Task.Delay(20);
+        await Kpa500Tests.Until(() => listener.CurrentContexts.ContainsKey(7));
 
         // Type 3 (stream id), TSI 1 and TSF 2: stream id, integer and fractional timestamp, one sample.
         await radio.SendAsync(Words(0x3060_0006u, 0x8800_0000u, 0x6553_F100u, 0x0000_0001u, 0x2345_6789u, (7u << 16) | 192u), "127.0.0.1", port);
-        for (var deadline = DateTime.UtcNow.AddSeconds(5); samples.Count == 0 && DateTime.UtcNow < deadline;)
-            await Task.Delay(20);
+        await Kpa500Tests.Until(() => samples.Count > 0);
         await Task.Delay(200);
 
         lock (samples)
