@@ -1284,17 +1284,17 @@ namespace IxriNex.Controllers
       /// </summary>
       private void OnMeterDataForWebSocket(object? sender, WsMeterData state)
       {
-         _ = SendDataToAllClients3Async(state);
+         _ = SendDataToAllEventClientsAsync(state);
       }
 
       private void OnTxFrequencyForWebSocket(object? sender, WsTxFrequency state)
       {
-         _ = SendDataToAllClients3Async(state);
+         _ = SendDataToAllEventClientsAsync(state);
       }
 
       private void OnMeterConfigChangedForWebSocket(object? sender, WsMeterConfig state)
       {
-         _ = SendDataToAllClients3Async(state);
+         _ = SendDataToAllEventClientsAsync(state);
       }
 
       /// <summary>
@@ -1302,12 +1302,12 @@ namespace IxriNex.Controllers
       /// </summary>
       private void OnDeviceDataForWebSocket(object? sender, WsDeviceData state)
       {
-         _ = SendDataToAllClients2Async(state);
+         _ = SendDataToAllDeviceClientsAsync(state);
       }
 
       private void OnDeviceConnectionStateForWebSocket(object? sender, WsDeviceConnectionState state)
       {
-         _ = SendDataToAllClients2Async(state);
+         _ = SendDataToAllDeviceClientsAsync(state);
       }
 
       private string SerializeDiscoveredRadios()
@@ -1315,7 +1315,7 @@ namespace IxriNex.Controllers
          return JsonSerializer.Serialize(DiscoveredRadios, new JsonSerializerOptions { WriteIndented = true });
       }
 
-      internal async Task SendDataToAllClients2Async(WsMessage message)
+      internal async Task SendDataToAllDeviceClientsAsync(WsMessage message)
       {
          if (isStopping || _wsSocketsDevices.IsEmpty)
             return;
@@ -1341,7 +1341,7 @@ namespace IxriNex.Controllers
          }
       }
 
-      internal async Task SendDataToAllClients3Async(WsMessage message)
+      internal async Task SendDataToAllEventClientsAsync(WsMessage message)
       {
          if (isStopping || _wsSocketsEvents.IsEmpty)
             return;
