@@ -1282,27 +1282,27 @@ namespace IxriNex.Controllers
       /// <summary>
       /// Forwards meter, TX frequency and meter configuration data to the event clients.
       /// </summary>
-      private void OnMeterDataForWebSocket(object? sender, WsMeterData state)
+      private void OnMeterDataForWebSocket(object? sender, WsMeterData message)
       {
-         _ = SendDataToAllEventClientsAsync(state);
+         _ = SendDataToAllEventClientsAsync(message);
       }
 
-      private void OnTxFrequencyForWebSocket(object? sender, WsTxFrequency state)
+      private void OnTxFrequencyForWebSocket(object? sender, WsTxFrequency message)
       {
-         _ = SendDataToAllEventClientsAsync(state);
+         _ = SendDataToAllEventClientsAsync(message);
       }
 
-      private void OnMeterConfigChangedForWebSocket(object? sender, WsMeterConfig state)
+      private void OnMeterConfigChangedForWebSocket(object? sender, WsMeterConfig message)
       {
-         _ = SendDataToAllEventClientsAsync(state);
+         _ = SendDataToAllEventClientsAsync(message);
       }
 
       /// <summary>
       /// Forwards device data and device connection state to the device clients.
       /// </summary>
-      private void OnDeviceDataForWebSocket(object? sender, WsDeviceData state)
+      private void OnDeviceDataForWebSocket(object? sender, WsDeviceData message)
       {
-         _ = SendDataToAllDeviceClientsAsync(state);
+         _ = SendDataToAllDeviceClientsAsync(message);
       }
 
       private void OnDeviceConnectionStateForWebSocket(object? sender, WsDeviceConnectionState state)
