@@ -994,8 +994,8 @@ namespace IxriNex.Controllers
          {
             TeardownWebSocketClient(id, _wsSocketsDevices);
 
-            if (_wsSendLocks.TryRemove(id, out var feedSemaphore))
-               feedSemaphore.Dispose();
+            if (_wsSendLocks.TryRemove(id, out var deviceSemaphore))
+               deviceSemaphore.Dispose();
          }
       }
 
