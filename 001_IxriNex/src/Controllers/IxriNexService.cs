@@ -1413,8 +1413,6 @@ namespace IxriNex.Controllers
          {
             cts?.Cancel();
 
-            var method = MethodName;
-
             var dataFeedSnapshot = _wsSocketsFeed.ToArray();
             foreach (var kvp in dataFeedSnapshot)
             {
@@ -1471,7 +1469,7 @@ namespace IxriNex.Controllers
             {
                httpListener.Close();
                httpListener = null;
-               Logger.LogVerbose(method, "HttpListener closed");
+               Logger.LogVerbose(MethodName, "HttpListener closed");
             }
 
             _wsSocketsFeed.Clear();
