@@ -19,7 +19,7 @@ namespace IxriNex.Controllers
    {
       private readonly TaskTracker _ttracker = new TaskTracker();
       private int logFile;
-      private bool bridgFlag = false;
+      private bool radioFound = false;
       private bool isConfigLoading = false;
       private CancellationTokenSource? ctsStart = null;
       private CancellationTokenSource? ctsStop = null;
@@ -164,7 +164,7 @@ namespace IxriNex.Controllers
          Settings.RadioIpAddress = packet.IP;
          Settings.LastRadioConnectedName = packet.Nickname ?? "N/A";
 
-         bridgFlag = true;
+         radioFound = true;
 
          if (bridge != null && !isPalBridgingStarted && State == BridgeState.BridgeConfigured)
          {
@@ -210,7 +210,7 @@ namespace IxriNex.Controllers
             Logger.LogVerbose(MethodName, "Radio serial was empty at first discovery — skipping local license check.");
          }
 
-         bridgFlag = true;
+         radioFound = true;
 
          if (!licenseValid && TrialPeriodDaysLeftIsZero)
          {
@@ -497,7 +497,7 @@ namespace IxriNex.Controllers
             apiTokenSource?.Dispose();
             apiTokenSource = null;
 
-            bridgFlag = false;
+            radioFound = false;
             isPalBridgingStarted = false;
 
             Settings.StopConfigWatcher();
@@ -1115,7 +1115,7 @@ namespace IxriNex.Controllers
 
             State = BridgeState.BridgeConfigured;
 
-            if (bridgFlag && bridge != null && !isPalBridgingStarted)
+            if (radioFound && bridge != null && !isPalBridgingStarted)
             {
                if (Settings.PgxlEnable)
                {
