@@ -203,7 +203,7 @@ namespace IxriNex.Controllers
 		/// Opens the VITA-49 meter stream to the radio's UDP port; packets flow once the radio
 		/// reports the meter list.
 		/// </summary>
-		public void StartVitaSenderAsync()
+		public void StartVitaSender()
 		{
 			vitaMeterSender.Start(Settings.RadioIpAddress, Settings.RadioPortUDP);
 		}

@@ -1053,7 +1053,7 @@ namespace IxriNex.Controllers
          }
 
          isPalBridgingStarted = true;
-         bridge.StartVitaSenderAsync();
+         bridge.StartVitaSender();
 
          Logger.LogVerbose(MethodName, $"Bridging operations completed...");
       }
@@ -1128,7 +1128,7 @@ namespace IxriNex.Controllers
                }
 
                isPalBridgingStarted = true;
-               bridge.StartVitaSenderAsync();
+               bridge.StartVitaSender();
             }
          }
          catch (ObjectDisposedException)
