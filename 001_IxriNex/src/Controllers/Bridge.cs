@@ -571,7 +571,7 @@ namespace IxriNex.Controllers
 				MeterType.Temperature => (ampClient, la.pf.fJ()),
 				MeterType.TunerForwardPower => (tunerClient, la.pf.fH()),
 				MeterType.TunerSWR => (tunerClient, la.pf.fI()),
-				_ => ((RadioClient?)null, (string?)null),
+				_ => (null, null),
 			};
 
 			MeterDefinition? meter = null;
