@@ -47,17 +47,17 @@ namespace IxriNex.CommonBase
 		/// <returns>Enumerator that enumerates the Tasks that are currently being tracked.</returns>
 		public IEnumerator<Task> GetEnumerator()
 		{
-			Task[] c;
+			Task[] snapshot;
 			lock (taskLocker)
 			{
 				// The snapshot is copied under the lock so callers can enumerate (and await)
 				// without holding it, and later adds cannot invalidate the enumeration.
-				c = [.. started];
+				snapshot = [.. started];
 			}
 
 			// The snapshot may still contain tasks that completed after the last add, so callers
 			// should expect some to be already finished.
-			return ((IEnumerable<Task>) c).GetEnumerator();
+			return ((IEnumerable<Task>) snapshot).GetEnumerator();
 		}
 
 		/// <summary>
