@@ -15,10 +15,10 @@ namespace IxriNex.Helpers.Collection
 			=> MemoryMarshal.CreateReadOnlySpan(in Unsafe.As<TFrom, TTo>(ref Unsafe.AsRef(in buffer)), length);
 
 		/// <summary>
-		/// Returns a reference to the index-th T counted from k, with no bounds check; index must
+		/// Returns a reference to the index-th T counted from origin, with no bounds check; index must
 		/// stay within the underlying storage.
 		/// </summary>
-		internal static ref T At<TFrom, T>(ref TFrom k, int index)
-			=> ref Unsafe.Add(ref Unsafe.As<TFrom, T>(ref k), index);
+		internal static ref T At<TFrom, T>(ref TFrom origin, int index)
+			=> ref Unsafe.Add(ref Unsafe.As<TFrom, T>(ref origin), index);
 	}
 }
