@@ -523,7 +523,7 @@ namespace IxriNex.Controllers
       /// </summary>
       private async Task CoolDownAsync()
       {
-         const int coolDownSeconds = 25;
+         const int coolDownSeconds = Settings.RESTARTDELAYSECONDS;
 
          if (isStopping)
             return;
