@@ -61,11 +61,11 @@ namespace IxriNex.Interlock
 
         private void OnMeterDictionaryUpdated(object? sender, EventArgs e)
         {
-            int num = MeterRegistry.Count(IsOwnMeter);
-            int num2 = MeterRegistry.Count(IsOwnRegisteredMeter);
+            int ownMeters = MeterRegistry.Count(IsOwnMeter);
+            int ownRegistered = MeterRegistry.Count(IsOwnRegisteredMeter);
             // Completes only when exactly three meters belong to this interlock and all three are
             // registered; unsubscribing afterwards makes this run once.
-            if (num == 3 && num2 == 3)
+            if (ownMeters == 3 && ownRegistered == 3)
             {
                 _meterRegistrationCompleted.TrySetResult(result: true);
                 OnMeterListChanged();
@@ -81,9 +81,9 @@ namespace IxriNex.Interlock
                 // Snapshot of meters still unregistered, also ones refused or left unanswered on
                 // an earlier link; meters already registered are not sent again. If none are
                 // left, expected is 0 and the poll below reports true on its first check.
-                List<MeterDefinition> list = _meterRegistry.Values.Where((MeterDefinition e) => e.InterlockAlias == _whoAmI && !e.IsRegistered).ToList();
-                int expected = list.Count;
-                foreach (MeterDefinition meter in list)
+                List<MeterDefinition> unregisteredMeters = _meterRegistry.Values.Where((MeterDefinition e) => e.InterlockAlias == _whoAmI && !e.IsRegistered).ToList();
+                int expected = unregisteredMeters.Count;
+                foreach (MeterDefinition meter in unregisteredMeters)
                 {
                     ct.ThrowIfCancellationRequested();
                     int seq = GetNextSeqNum();
@@ -109,8 +109,8 @@ namespace IxriNex.Interlock
                         {
                             // Counts only the meters requested above, so meters registered
                             // earlier cannot complete the wait for the ones still pending.
-                            int num5 = list.Count((e) => e.IsRegistered);
-                            if (num5 >= expected)
+                            int registered = unregisteredMeters.Count((e) => e.IsRegistered);
+                            if (registered >= expected)
                             {
                                 _meterRegistrationCompleted.TrySetResult(result: true);
                                 return;
