@@ -96,7 +96,7 @@ namespace IxriNex.Interlock
                     Logger.LogLudicrous(_className, $"{la.pf.kh()}{meter.MeterAlias}{la.pf.kI()}{seq}");
                     // Commands go out one second apart, so three meters take about three seconds.
                     // A cancel here ends the method before the interlock is created.
-                    await Task.Delay(1000, ct);
+                    await Task.Delay(MeterCommandDelayMs, ct);
                 }
                 // Not awaited: the commands after the try block are sent while registration is
                 // still being polled.
@@ -104,7 +104,7 @@ namespace IxriNex.Interlock
                 {
                     try
                     {
-                        DateTime deadline = DateTime.UtcNow.AddSeconds(60.0);
+                        DateTime deadline = DateTime.UtcNow.AddSeconds(MeterRegistrationTimeoutSeconds);
                         while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
                         {
                             // Counts only the meters requested above, so meters registered
