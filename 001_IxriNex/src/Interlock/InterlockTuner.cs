@@ -40,9 +40,9 @@ public class InterlockTuner : InterlockBase
     {
         // Completes only when exactly two meters carry this interlock's alias and both are
         // registered; a missing or extra entry keeps it waiting.
-        var t = MeterRegistry.Count(e => e.Value.InterlockAlias == _interlockName);
-        var r = MeterRegistry.Count(e => e.Value.InterlockAlias == _interlockName && e.Value.IsRegistered);
-        if (t == 2 && r == 2)
+        var ownMeters = MeterRegistry.Count(e => e.Value.InterlockAlias == _interlockName);
+        var ownRegistered = MeterRegistry.Count(e => e.Value.InterlockAlias == _interlockName && e.Value.IsRegistered);
+        if (ownMeters == 2 && ownRegistered == 2)
         {
             // The watcher task in RegisterWithRadio may also set the result; whichever comes first
             // wins and later TrySetResult calls are ignored.
@@ -145,15 +145,14 @@ public class InterlockTuner : InterlockBase
             {
                 try
                 {
-                    var t = DateTime.UtcNow;
-                    var w = t.AddSeconds(AmpRegistrationTimeoutSeconds);
+                    var deadline = DateTime.UtcNow.AddSeconds(AmpRegistrationTimeoutSeconds);
                     // Polls every 50 ms for up to AmpRegistrationTimeoutSeconds (60 s), so at most
                     // about 1200 checks.
-                    while (DateTime.UtcNow < w && !ct.IsCancellationRequested)
+                    while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
                     {
                         // Only the meters requested above count, not ones registered earlier.
-                        int r = unregMeters.Count(e => e.IsRegistered);
-                        if (r >= expectedRegistrations)
+                        int registered = unregMeters.Count(e => e.IsRegistered);
+                        if (registered >= expectedRegistrations)
                         {
                             _meterRegistrationCompleted.TrySetResult(true);
                             break;
