@@ -15,7 +15,7 @@ public class InterlockTuner : InterlockBase
     private readonly string _className;
     private RadioClient _myRadio;
     private readonly InterlockAmp _ampInterlock;
-    private const int AmpRegistrationTimeoutSeconds = 60;
+    private const int MeterRegistrationTimeoutSeconds = 60;
     private readonly TaskCompletionSource<bool> _meterRegistrationCompleted = new();
     public Task<bool> MeterRegistrationCompleted => _meterRegistrationCompleted.Task;
 
@@ -145,8 +145,8 @@ public class InterlockTuner : InterlockBase
             {
                 try
                 {
-                    var deadline = DateTime.UtcNow.AddSeconds(AmpRegistrationTimeoutSeconds);
-                    // Polls every 50 ms for up to AmpRegistrationTimeoutSeconds (60 s), so at most
+                    var deadline = DateTime.UtcNow.AddSeconds(MeterRegistrationTimeoutSeconds);
+                    // Polls every 50 ms for up to MeterRegistrationTimeoutSeconds (60 s), so at most
                     // about 1200 checks.
                     while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
                     {
