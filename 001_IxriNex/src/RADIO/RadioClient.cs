@@ -127,9 +127,9 @@ public class RadioClient : DisposableBase
     public event EventHandler<RadioInfoReceivedEventArgs> RadioInfoReceived;
     public event EventHandler<RadioPttChangedEventArgs> RadioPttChanged;
 
-    private void OnInterlockMeterListChanged(object sender, MeterListChangedEventArgs f)
+    private void OnInterlockMeterListChanged(object sender, MeterListChangedEventArgs e)
     {
-        MeterListChanged?.Invoke(this, f);
+        MeterListChanged?.Invoke(this, e);
     }
 
     protected virtual void OnDataReceived(EmuAmpDataReceivedEventArgs e)
@@ -265,14 +265,14 @@ public class RadioClient : DisposableBase
         }
     }
 
-    private void OnInterlockBridgeInjectToParser(object sender, BridgeInjectToParserEventArgs f)
+    private void OnInterlockBridgeInjectToParser(object sender, BridgeInjectToParserEventArgs e)
     {
-        OnBridgeInjectToParser(f);
+        OnBridgeInjectToParser(e);
     }
 
-    private void OnInterlockSendToRadioViaServer(object sender, BridgeSendInterlockStateToRadioViaServerEventArgs f)
+    private void OnInterlockSendToRadioViaServer(object sender, BridgeSendInterlockStateToRadioViaServerEventArgs e)
     {
-        OnSendToRadioViaServer(f);
+        OnSendToRadioViaServer(e);
     }
 
     protected override void DisposeManaged()
@@ -1054,29 +1054,29 @@ public class RadioClient : DisposableBase
         }
     }
 
-    private void OnInterlockSendAmplifierCatCommand(object sender, SendAmplifierCommandEventArgs f)
+    private void OnInterlockSendAmplifierCatCommand(object sender, SendAmplifierCommandEventArgs e)
     {
-        SendAmplifierCatCommand?.Invoke(this, f);
+        SendAmplifierCatCommand?.Invoke(this, e);
     }
 
-    private void OnInterlockRadioPttChanged(object sender, RadioPttChangedEventArgs f)
+    private void OnInterlockRadioPttChanged(object sender, RadioPttChangedEventArgs e)
     {
-        RadioPttChanged?.Invoke(this, f);
+        RadioPttChanged?.Invoke(this, e);
     }
 
-    private void OnInterlockRadioTransmitFrequencyChanged(object sender, RadioTXFrequencyChangeEventArgs f)
+    private void OnInterlockRadioTransmitFrequencyChanged(object sender, RadioTXFrequencyChangeEventArgs e)
     {
-        RadioTXFrequencyChanged?.Invoke(this, f);
+        RadioTXFrequencyChanged?.Invoke(this, e);
     }
 
-    private void OnInterlockRadioTransmitModeChanged(object sender, RadioTXModeChangeEventArgs f)
+    private void OnInterlockRadioTransmitModeChanged(object sender, RadioTXModeChangeEventArgs e)
     {
-        RadioTXModeChanged?.Invoke(this, f);
+        RadioTXModeChanged?.Invoke(this, e);
     }
 
-    private void OnInterlockRadioInfoReceived(object sender, RadioInfoReceivedEventArgs f)
+    private void OnInterlockRadioInfoReceived(object sender, RadioInfoReceivedEventArgs e)
     {
-        RadioInfoReceived?.Invoke(this, f);
+        RadioInfoReceived?.Invoke(this, e);
     }
 
     /// <summary>
