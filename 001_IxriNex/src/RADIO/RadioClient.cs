@@ -796,11 +796,11 @@ public class RadioClient : DisposableBase
             return;
         }
 
-        var hUdp = interlock.GetInterlockHandle();
+        var interlockHandle = interlock.GetInterlockHandle();
 
         // With the interlock API enabled, a handle below 1 means the interlock has not been
         // registered yet, so nothing is sent.
-        if (Settings.FlexApiInterlockEnable && hUdp < 1)
+        if (Settings.FlexApiInterlockEnable && interlockHandle < 1)
         {
             return;
         }
@@ -825,7 +825,7 @@ public class RadioClient : DisposableBase
                 if (Settings.FlexApiInterlockEnable)
                 {
                     interlock.SafeSendCtypeMsgToRadio4992(
-                        $"{AdvancedLookups.s("InterlockSetOperatePrefix1")}{hUdp}");
+                        $"{AdvancedLookups.s("InterlockSetOperatePrefix1")}{interlockHandle}");
                 }
 
                 if (lastOperateState == AmpOperateState.Standby)
@@ -838,7 +838,7 @@ public class RadioClient : DisposableBase
                 if (Settings.FlexApiInterlockEnable)
                 {
                     interlock.SafeSendCtypeMsgToRadio4992(
-                        $"{AdvancedLookups.s("InterlockSetStandby1")}{hUdp}");
+                        $"{AdvancedLookups.s("InterlockSetStandby1")}{interlockHandle}");
                 }
 
                 if (lastOperateState == AmpOperateState.Operate)
@@ -863,9 +863,9 @@ public class RadioClient : DisposableBase
             return;
         }
 
-        var hUdp = interlock.GetInterlockHandle();
+        var interlockHandle = interlock.GetInterlockHandle();
 
-        if (hUdp < 1)
+        if (interlockHandle < 1)
         {
             return;
         }
@@ -873,12 +873,12 @@ public class RadioClient : DisposableBase
         if (tunerState == TunerOperateState.Inline)
         {
             interlock.SafeSendCtypeMsgToRadio4992(
-                $"{AdvancedLookups.s("InterlockSetOperatePrefix1")}{hUdp}");
+                $"{AdvancedLookups.s("InterlockSetOperatePrefix1")}{interlockHandle}");
         }
         else if (tunerState == TunerOperateState.Bypass)
         {
             interlock.SafeSendCtypeMsgToRadio4992(
-                $"{AdvancedLookups.s("InterlockSetStandby1")}{hUdp}");
+                $"{AdvancedLookups.s("InterlockSetStandby1")}{interlockHandle}");
         }
     }
 
@@ -895,16 +895,16 @@ public class RadioClient : DisposableBase
             return;
         }
 
-        var hUdp = interlock.GetInterlockHandle();
+        var interlockHandle = interlock.GetInterlockHandle();
 
-        if (Settings.FlexApiInterlockEnable && hUdp < 1)
+        if (Settings.FlexApiInterlockEnable && interlockHandle < 1)
         {
             return;
         }
 
         if (Settings.FlexApiInterlockEnable)
         {
-            interlock.SafeSendCtypeMsgToRadio4992($"{AdvancedLookups.s("InterlockRequestPrefix1")}{hUdp}");
+            interlock.SafeSendCtypeMsgToRadio4992($"{AdvancedLookups.s("InterlockRequestPrefix1")}{interlockHandle}");
         }
     }
 
