@@ -1045,8 +1045,7 @@ public class RadioClient : DisposableBase
 
         try
         {
-            var currentIl = interlock;
-            currentIl?.RequestMeterListSanityCheck();
+            interlock?.RequestMeterListSanityCheck();
         }
         catch (Exception ex)
         {
