@@ -24,7 +24,6 @@ namespace IxriNex.RADIO
 
 		public float ApplyScaleFactor(short new_raw_value)
 		{
-			short val = new_raw_value;
 			float result;
 			switch (units)
 			{
@@ -33,24 +32,24 @@ namespace IxriNex.RADIO
 				case MeterUnits.Dbm:
 				case MeterUnits.SWR:
 					// Fixed point with 7 fraction bits: raw 256 gives 2.0 dB or SWR.
-					result = val / 128.0f;
+					result = new_raw_value / 128.0f;
 					break;
 				case MeterUnits.Volts:
 				case MeterUnits.Amps:
-					result = val / scaleFactor;
+					result = new_raw_value / scaleFactor;
 					break;
 				case MeterUnits.DegreesF:
 				case MeterUnits.DegreesC:
 					// Six fraction bits: raw 1600 gives 25.0 degrees.
-					result = val / 64.0f;
+					result = new_raw_value / 64.0f;
 					break;
 				case MeterUnits.Kat500_VFWD_Scaled:
 					// Linear calibration rather than a divisor: raw 500 gives about 82.2.
-					result = val * 0.3141f - 74.829f;
+					result = new_raw_value * 0.3141f - 74.829f;
 					break;
 				default:
 					// Watts, Percent and None return the raw value unscaled.
-					result = val;
+					result = new_raw_value;
 					break;
 			}
 			return result;
