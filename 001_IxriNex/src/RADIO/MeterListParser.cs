@@ -273,8 +273,7 @@ namespace IxriNex.RADIO
 			// Whatever the filter, only meters whose source is K2 are returned.
 			foreach (var kvp in metersDict)
 			{
-				var item2 = kvp.Value;
-				if (item2.Src == "K2")
+				if (kvp.Value.Src == "K2")
 				{
 					specialDict.Add(kvp.Key, kvp.Value);
 				}
