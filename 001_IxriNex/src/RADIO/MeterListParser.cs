@@ -343,9 +343,9 @@ namespace IxriNex.RADIO
 					else
 					{
 						// Negative or non numeric text leaves Num_u32 at 0.
-						if (uint.TryParse(raw, out uint val2))
+						if (uint.TryParse(raw, out uint val))
 						{
-							item.Num_u32 = val2;
+							item.Num_u32 = val;
 						}
 					}
 				}
