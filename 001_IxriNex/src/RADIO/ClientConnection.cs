@@ -11,14 +11,14 @@ namespace IxriNex.RADIO
 		private readonly bool isLocal;
 
 		private readonly int thisClientId;
-		private readonly TcpClient Tc;
+		private readonly TcpClient tcpClient;
 		public int Id => thisClientId;
 		public bool IsLocal => isLocal;
-		public TcpClient Client => Tc;
+		public TcpClient Client => tcpClient;
 
 		public ClientConnection(TcpClient client)
 		{
-			this.Tc = client ?? throw new ArgumentNullException(nameof(client));
+			this.tcpClient = client ?? throw new ArgumentNullException(nameof(client));
 			// Only an IPv4 loopback endpoint counts as local; an IPv6 loopback reports External.
 			isLocal = Client?.Client?.RemoteEndPoint?.ToString().StartsWith("127.0.0.1") ?? false;
 			// Interlocked keeps ids unique when clients connect on several threads; ids start at
