@@ -34,7 +34,7 @@ public class VitaMeterSender : IDisposable
     private const uint PacketClassCode = 32770;
     private readonly string _fullLogName;
     private string _ipAddress = string.Empty;
-    private int _packetCount;
+    private int _destinationPort;
     private int _port;
     private UdpClient? _udpSocket;
 
@@ -157,8 +157,8 @@ public class VitaMeterSender : IDisposable
 
         _udpSocket = socket;
         _ipAddress = ipAddress;
-        // The destination port is kept in _packetCount, which SendAsync uses as the target port.
-        _packetCount = port;
+        // The destination port is kept in _destinationPort, which SendAsync uses as the target port.
+        _destinationPort = port;
     }
 
    
@@ -335,7 +335,7 @@ public class VitaMeterSender : IDisposable
             // built; it is read once, so a Stop after the check cannot null it before the send.
             var udpSocket = _udpSocket;
             if (udpSocket != null)
-                await udpSocket.SendAsync(packetData, packetData.Length, _ipAddress, _packetCount);
+                await udpSocket.SendAsync(packetData, packetData.Length, _ipAddress, _destinationPort);
         }
         catch (Exception e)
         {
