@@ -40,7 +40,7 @@ public class VitaMeterSender : IDisposable
 
     private readonly CancellationToken _emuToken;
     private volatile bool _isPaused;
-    private bool _alreadySet;
+    private bool _emptyListWarned;
     private static byte _sequenceCount;
     private ConcurrentDictionary<string, MeterListItem> _meterList = new ();
 
@@ -91,15 +91,15 @@ public class VitaMeterSender : IDisposable
         {
             // This flag keeps the empty-list warning to once per empty period. It is cleared as
             // soon as meters exist.
-            if (!_alreadySet)
+            if (!_emptyListWarned)
             {
                 Logger.LogVerbose(LogName, "MeterManager - Currently no Meters added to Meterlist - not sending metering yet");
-                _alreadySet = true;
+                _emptyListWarned = true;
             }
             return;
         }
 
-        _alreadySet = false; // reset warning, meters are now available
+        _emptyListWarned = false; // reset warning, meters are now available
 
         if (meterData.Count == 0)
             return;
