@@ -250,7 +250,7 @@ public sealed class VitaMeterListener : IDisposable
                     mc.Source = value.Trim();
                     break;
                 case "ordinal":
-                    if (TryParseInt(value, out int src)) mc.SourceOrdinal = src;
+                    if (TryParseInt(value, out int parsedOrdinal)) mc.SourceOrdinal = parsedOrdinal;
                     break;
             }
 
