@@ -69,7 +69,7 @@ namespace IxriNex.TGXL
                 // A SourcePort of 0 binds to a free port chosen by the system; the port actually
                 // bound is read back on the next line for the log.
                 udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, SourcePort));
-                decimal port = ((IPEndPoint)udpClient.Client.LocalEndPoint!).Port;
+                int port = ((IPEndPoint)udpClient.Client.LocalEndPoint!).Port;
 
                 // BroadcastIntervalMs is read only here, so changing it after Start() has no
                 // effect until the next Stop() and Start().
