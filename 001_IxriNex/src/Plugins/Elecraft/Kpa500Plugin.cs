@@ -45,7 +45,7 @@ namespace IxriNex.Plugins.Elecraft
         public PluginInfo Info => _info;
 
         private readonly CancellationToken _cancellationToken;
-        private Kpa500Client _tcpClient;
+        private Kpa500Client _client;
         private Kpa500CommandSender _commandSender;
         private Kpa500ResponseParser _responseParser;
         private Kpa500StateManager _stateManager;
@@ -59,7 +59,7 @@ namespace IxriNex.Plugins.Elecraft
         /// Reports Disconnected until InitializeAsync has created a client.
         /// </summary>
         public PluginConnectionState ConnectionState =>
-            _tcpClient?.State ?? PluginConnectionState.Disconnected;
+            _client?.State ?? PluginConnectionState.Disconnected;
 
         /// <summary>
         /// Meter scale: full scale 600 W, green up to 400 W, yellow from 400 to 500 W.
@@ -110,20 +110,20 @@ namespace IxriNex.Plugins.Elecraft
                 serialClient.Configure(_configuration.SerialPort, _configuration.BaudRate);
                 // The field holds either transport; all later code uses it only through the shared
                 // Kpa500Client type.
-                _tcpClient = serialClient;
+                _client = serialClient;
                 Logger.LogInfo(TAG, $"KPA500 configured for serial port {_configuration.SerialPort} at {_configuration.BaudRate} baud");
             }
             else
             {
                 var tcpClient = new Kpa500TcpClient(_cancellationToken);
                 tcpClient.Configure(_configuration.IpAddress, _configuration.Port);
-                _tcpClient = tcpClient;
+                _client = tcpClient;
                 Logger.LogInfo(TAG, $"KPA500 configured for TCP/IP {_configuration.IpAddress}:{_configuration.Port}");
             }
 
             // The sender and the plugin share one client instance, so both see the same
             // connection.
-            _commandSender = new Kpa500CommandSender(_tcpClient, _cancellationToken);
+            _commandSender = new Kpa500CommandSender(_client, _cancellationToken);
             _responseParser = new Kpa500ResponseParser();
             _stateManager = new Kpa500StateManager();
 
@@ -138,8 +138,8 @@ namespace IxriNex.Plugins.Elecraft
 
             // First subscription; StartAsync removes and re-adds these handlers so each stays
             // attached exactly once.
-            _tcpClient.ResponseReceived += OnResponseReceived;
-            _tcpClient.ConnectionStateChanged += OnConnectionStateChanged;
+            _client.ResponseReceived += OnResponseReceived;
+            _client.ConnectionStateChanged += OnConnectionStateChanged;
 
             return Task.CompletedTask;
         }
@@ -149,7 +149,7 @@ namespace IxriNex.Plugins.Elecraft
 
             // InitializeAsync must run first; it creates the client, sender and configuration
             // checked here.
-            if (_tcpClient == null || _commandSender == null || _configuration == null)
+            if (_client == null || _commandSender == null || _configuration == null)
                 throw new InvalidOperationException(TAG + ": Plugin not initialized");
 
             // A cancelled plugin-lifetime token makes Start a silent no-op rather than an error.
@@ -160,20 +160,20 @@ namespace IxriNex.Plugins.Elecraft
             }
 
             // Re-subscribe to events (may have been unsubscribed by previous StopAsync()), without duplicates
-            _tcpClient.ResponseReceived -= OnResponseReceived;
-            _tcpClient.ResponseReceived += OnResponseReceived;
-            _tcpClient.ConnectionStateChanged -= OnConnectionStateChanged;
-            _tcpClient.ConnectionStateChanged += OnConnectionStateChanged;
+            _client.ResponseReceived -= OnResponseReceived;
+            _client.ResponseReceived += OnResponseReceived;
+            _client.ConnectionStateChanged -= OnConnectionStateChanged;
+            _client.ConnectionStateChanged += OnConnectionStateChanged;
 
             _isStopped = false;
 
-            await _tcpClient.ConnectAsync();
+            await _client.ConnectAsync();
 
             // Shutdown may be requested while ConnectAsync is pending; the link is closed again so
             // no polling starts on it.
             if (_cancellationToken.IsCancellationRequested)
             {
-                _tcpClient.Disconnect();
+                _client.Disconnect();
                 Logger.LogInfo(TAG, "Shutdown already Requested, Start aborted");
                 return;
             }
@@ -202,14 +202,14 @@ namespace IxriNex.Plugins.Elecraft
             // command is issued on a closing link.
             _commandSender?.Stop();
 
-            if (_tcpClient != null)
+            if (_client != null)
             {
                 // Handlers are detached before Disconnect, so any state change raised while
                 // disconnecting does not reach this plugin's events.
-                _tcpClient.ResponseReceived -= OnResponseReceived;
-                _tcpClient.ConnectionStateChanged -= OnConnectionStateChanged;
+                _client.ResponseReceived -= OnResponseReceived;
+                _client.ConnectionStateChanged -= OnConnectionStateChanged;
 
-                _tcpClient.Disconnect();
+                _client.Disconnect();
             }
 
             _isStopped = true;
@@ -239,14 +239,14 @@ namespace IxriNex.Plugins.Elecraft
             
             _commandSender?.Dispose();
             
-            if (_tcpClient != null)
+            if (_client != null)
             {
                 // Removing a handler that is not attached is a no-op, so these repeat removals are
                 // harmless after StopAsync.
-                _tcpClient.ResponseReceived -= OnResponseReceived;
-                _tcpClient.ConnectionStateChanged -= OnConnectionStateChanged;
-                _tcpClient.Disconnect();
-                _tcpClient.Dispose();
+                _client.ResponseReceived -= OnResponseReceived;
+                _client.ConnectionStateChanged -= OnConnectionStateChanged;
+                _client.Disconnect();
+                _client.Dispose();
             }
         }
         
@@ -255,7 +255,7 @@ namespace IxriNex.Plugins.Elecraft
         {
             // No wake-up is attempted without a connected link, and the returned task still
             // completes normally.
-            if (_tcpClient?.IsConnected == true)
+            if (_client?.IsConnected == true)
             {
                 Logger.LogInfo(TAG, "Waking up KPA500 from standby");
                 
@@ -268,10 +268,10 @@ namespace IxriNex.Plugins.Elecraft
 
         public Task ShutdownDeviceAsync()
         {
-            if (_tcpClient?.IsConnected == true)
+            if (_client?.IsConnected == true)
             {
                 // Sent only while connected; otherwise the call completes without doing anything.
-                _tcpClient.Send("SWT44;");
+                _client.Send("SWT44;");
                 Logger.LogInfo(TAG, "Sent standby command to KPA500");
             }
             return Task.CompletedTask;
@@ -309,7 +309,7 @@ namespace IxriNex.Plugins.Elecraft
         /// <returns>True if command sent successfully</returns>
         public bool SendDeviceCommand(string command)
         {
-            if (_tcpClient?.IsConnected != true)
+            if (_client?.IsConnected != true)
                 return false;
 
             // Exact, case-sensitive match on "X" while the device reports off sends a fixed
@@ -318,11 +318,11 @@ namespace IxriNex.Plugins.Elecraft
                     && _stateManager != null
                     && !_stateManager.DeviceIsOn)
             {         
-                return _tcpClient.Send("RXM true false true;"); 
+                return _client.Send("RXM true false true;"); 
             }
             
             // Send the command to the KPA500
-            return _tcpClient.Send(command);
+            return _client.Send(command);
         }        
 
         /// <summary>
