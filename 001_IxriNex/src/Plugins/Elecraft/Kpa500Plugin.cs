@@ -50,7 +50,7 @@ namespace IxriNex.Plugins.Elecraft
         private Kpa500ResponseParser _responseParser;
         private Kpa500StateManager _stateManager;
         private Kpa500Configuration _configuration;
-        private bool _isRunning = false;
+        private bool _radioConnected = false;
         private bool _isStopped = false;
         private bool _disposed = false;
         private bool _disableControlsOnDisconnect = true;
@@ -352,7 +352,7 @@ namespace IxriNex.Plugins.Elecraft
         /// <param name="connected">True if radio is connected</param>
         public void SetRadioConnected(bool connected)
         {
-            _isRunning = connected;
+            _radioConnected = connected;
             
             // Only a disconnect triggers EnforcePttState; a connect just records the flag.
             if (!connected && _commandSender != null)
