@@ -119,9 +119,9 @@ namespace IxriNex.Plugins.Elecraft
         /// than after the next RX poll finds the amplifier transmitting, but only in operate, where
         /// watts and SWR change.
         /// </summary>
-        public void SendPriorityCommand(AmpCommand command, KpaPolledStatusData settings)
+        public void SendPriorityCommand(AmpCommand command, KpaPolledStatusData status)
         {
-            _radioAnnouncedTx = command != AmpCommand.RX && settings.AmpState == AmpOperateState.Operate;
+            _radioAnnouncedTx = command != AmpCommand.RX && status.AmpState == AmpOperateState.Operate;
             WakePolling();
         }
 

@@ -334,7 +334,7 @@ namespace IxriNex.Plugins.Elecraft
             if (_commandSender == null || _stateManager == null)
                 return;
 
-            _commandSender.SendPriorityCommand(command, _stateManager.Settings);
+            _commandSender.SendPriorityCommand(command, _stateManager.Status);
         }
 
         /// <summary>

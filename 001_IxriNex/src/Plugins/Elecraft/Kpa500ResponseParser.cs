@@ -84,7 +84,7 @@ namespace IxriNex.Plugins.Elecraft
             parsed.Value = value;
             parsed.Numbers = numbers;
 
-            var current = state.Settings;
+            var current = state.Status;
             bool ready = current.PowerOnState && current.FaultCode == 0;
             switch (key)
             {

@@ -7,7 +7,7 @@ using System.Linq;
 namespace IxriNex.Plugins.Elecraft
 {
     /// <summary>
-    /// What the KPA500's replies reported: typed in Settings, and each reply's last value under its
+    /// What the KPA500's replies reported: typed in Status, and each reply's last value under its
     /// name ("OS", "WS", "FC", ...) as the device data for /api/device. Thread-safe.
     /// </summary>
     public class Kpa500StateManager
@@ -29,9 +29,9 @@ namespace IxriNex.Plugins.Elecraft
         /// <summary>
         /// The amplifier's state as its replies gave it; read by the parser and the command sender.
         /// </summary>
-        public KpaPolledStatusData Settings { get; } = new();
+        public KpaPolledStatusData Status { get; } = new();
 
-        public bool DeviceIsOn => Settings.PowerOnState;
+        public bool DeviceIsOn => Status.PowerOnState;
 
         /// <summary>
         /// Records the radio's PTT; true only when it changed, so a repeated PTT is not sent again.
@@ -59,15 +59,15 @@ namespace IxriNex.Plugins.Elecraft
             {
                 switch (parsed.Key)
                 {
-                    case "ON": Settings.PowerOnState = n == 1; break;
-                    case "OS": Settings.AmpState = n == 1 ? AmpOperateState.Operate : AmpOperateState.Standby; break;
-                    case "TQ": Settings.PTTstate = n == 1; break;
-                    case "WS": Settings.FWD = n; Settings.SWR = parsed.Numbers[1] / 10.0; break;
-                    case "TM": Settings.TEMP = n; break;
-                    case "FL": Settings.FaultCode = n; break;
-                    case "BN": Settings.BandNumber = n; Settings.BandName = Bands[n].Name; break;
-                    case "FC": Settings.FanSpeed = n; break;
-                    case "SN": Settings.SerialNumber = parsed.Value; break;
+                    case "ON": Status.PowerOnState = n == 1; break;
+                    case "OS": Status.AmpState = n == 1 ? AmpOperateState.Operate : AmpOperateState.Standby; break;
+                    case "TQ": Status.PTTstate = n == 1; break;
+                    case "WS": Status.FWD = n; Status.SWR = parsed.Numbers[1] / 10.0; break;
+                    case "TM": Status.TEMP = n; break;
+                    case "FL": Status.FaultCode = n; break;
+                    case "BN": Status.BandNumber = n; Status.BandName = Bands[n].Name; break;
+                    case "FC": Status.FanSpeed = n; break;
+                    case "SN": Status.SerialNumber = parsed.Value; break;
                 }
 
                 bool changed = !_deviceData.TryGetValue(parsed.Key, out var old) || old != parsed.Value;
@@ -85,9 +85,9 @@ namespace IxriNex.Plugins.Elecraft
             lock (_lock)
             {
                 _radioPtt = false;
-                Settings.PTTstate = false;
-                Settings.FWD = 0;
-                Settings.SWR = 0;
+                Status.PTTstate = false;
+                Status.FWD = 0;
+                Status.SWR = 0;
             }
         }
 
@@ -97,16 +97,16 @@ namespace IxriNex.Plugins.Elecraft
             {
                 return new AmplifierStatusData
                 {
-                    OperateState = Settings.AmpState,
-                    IsPttActive = Settings.PTTstate,
-                    BandNumber = Settings.BandNumber,
-                    BandName = Settings.BandName,
-                    FaultCode = Settings.FaultCode,
+                    OperateState = Status.AmpState,
+                    IsPttActive = Status.PTTstate,
+                    BandNumber = Status.BandNumber,
+                    BandName = Status.BandName,
+                    FaultCode = Status.FaultCode,
                     FirmwareVersion = _deviceData.GetValueOrDefault("RV", string.Empty),
-                    SerialNumber = Settings.SerialNumber,
-                    ForwardPower = Settings.FWD,
-                    SWR = Settings.SWR,
-                    Temperature = Settings.TEMP
+                    SerialNumber = Status.SerialNumber,
+                    ForwardPower = Status.FWD,
+                    SWR = Status.SWR,
+                    Temperature = Status.TEMP
                 };
             }
         }
@@ -129,9 +129,9 @@ namespace IxriNex.Plugins.Elecraft
             {
                 return new Dictionary<MeterType, MeterReading>
                 {
-                    [MeterType.ForwardPower] = new MeterReading(MeterType.ForwardPower, Settings.FWD, MeterUnits.Watts),
-                    [MeterType.SWR] = new MeterReading(MeterType.SWR, Settings.SWR, MeterUnits.SWR),
-                    [MeterType.Temperature] = new MeterReading(MeterType.Temperature, Settings.TEMP, MeterUnits.DegreesC)
+                    [MeterType.ForwardPower] = new MeterReading(MeterType.ForwardPower, Status.FWD, MeterUnits.Watts),
+                    [MeterType.SWR] = new MeterReading(MeterType.SWR, Status.SWR, MeterUnits.SWR),
+                    [MeterType.Temperature] = new MeterReading(MeterType.Temperature, Status.TEMP, MeterUnits.DegreesC)
                 };
             }
         }
