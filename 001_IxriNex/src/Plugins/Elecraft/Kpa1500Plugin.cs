@@ -343,7 +343,7 @@ namespace IxriNex.Plugins.Elecraft
         {
             // The status object decides whether this radio PTT change must be forwarded; when it
             // returns false the protocol is not told.
-            if (_status != null && _status.ForRadioPtt(isPtt))
+            if (_status != null && _status.SetRadioPtt(isPtt))
             {
                 _protocol?.SetRadioPtt(isPtt);
             }

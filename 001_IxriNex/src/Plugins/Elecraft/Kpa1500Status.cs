@@ -30,7 +30,7 @@ namespace IxriNex.Plugins.Elecraft
         /// <summary>
         /// Records the radio's PTT; true only when it differs from the last one recorded.
         /// </summary>
-        public bool ForRadioPtt(bool isPtt)
+        public bool SetRadioPtt(bool isPtt)
         {
             if (_radioPtt == isPtt)
                 return false;
