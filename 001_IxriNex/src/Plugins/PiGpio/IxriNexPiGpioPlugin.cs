@@ -35,7 +35,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
     private const string LogSource = "IxriNexPiGpioPlugin";
     private readonly CancellationToken _pluginCancellationToken;
     private IxriNexPiGpioClient _client;
-    private IxriNexPiGpioConfiguration _playConfig;
+    private IxriNexPiGpioConfiguration _configuration;
     private System.Timers.Timer _pttWatchdogTimer;
     private bool _isPttActive;
     // Held by a watchdog tick from its check to its send and by the release's send, so a tick
@@ -68,7 +68,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
     {
         // Any other configuration type is copied field by field into a new configuration. Fields
         // that are not copied, such as PttWatchdogMs and OutputMappings, take their defaults.
-        _playConfig = configuration as IxriNexPiGpioConfiguration ?? new IxriNexPiGpioConfiguration
+        _configuration = configuration as IxriNexPiGpioConfiguration ?? new IxriNexPiGpioConfiguration
         {
             IpAddress = configuration.IpAddress,
             Port = configuration.Port,
@@ -83,16 +83,16 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
         _client.StateChanged += OnClientStateChanged;
 
         // Watchdog timer to keep pulsing PTT GPIO high while PTT is active
-        _pttWatchdogTimer = new System.Timers.Timer(_playConfig.PttWatchdogMs)
+        _pttWatchdogTimer = new System.Timers.Timer(_configuration.PttWatchdogMs)
         {
             AutoReset = true
         };
         _pttWatchdogTimer.Elapsed += OnPttWatchdogElapsed;
 
-        IxriNex.Common.Logger.LogInfo(LogSource, $"IxriNex-PiGpio plugin initialized - TCP target: {_playConfig.IpAddress}:{_playConfig.Port}");
+        IxriNex.Common.Logger.LogInfo(LogSource, $"IxriNex-PiGpio plugin initialized - TCP target: {_configuration.IpAddress}:{_configuration.Port}");
 
         int mappingCount = 0;
-        foreach (var kvp in _playConfig.OutputMappings)
+        foreach (var kvp in _configuration.OutputMappings)
         {
             // Outputs mapped to "None" are excluded from the count, and the verification INFO
             // query skips them too.
@@ -109,7 +109,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
 
     public async Task StartAsync()
     {
-        if (_client == null || _playConfig == null)
+        if (_client == null || _configuration == null)
         {
             throw new InvalidOperationException("Plugin not initialized. Call InitializeAsync first.");
         }
@@ -134,14 +134,14 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
         // would have no watchdog and SetAmpPtt would send only the single first value.
         if (_pttWatchdogTimer == null)
         {
-            _pttWatchdogTimer = new System.Timers.Timer(_playConfig.PttWatchdogMs)
+            _pttWatchdogTimer = new System.Timers.Timer(_configuration.PttWatchdogMs)
             {
                 AutoReset = true
             };
             _pttWatchdogTimer.Elapsed += OnPttWatchdogElapsed;
         }
 
-        await _client.ConnectAsync(_playConfig.IpAddress, _playConfig.Port);
+        await _client.ConnectAsync(_configuration.IpAddress, _configuration.Port);
 
         if (!_pluginCancellationToken.IsCancellationRequested)
         {
@@ -315,10 +315,10 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
     /// </summary>
     private void SendOutputState(string mappingValue, int value)
     {
-        if (_client == null || _playConfig == null)
+        if (_client == null || _configuration == null)
             return;
 
-        foreach (var kvp in _playConfig.OutputMappings)
+        foreach (var kvp in _configuration.OutputMappings)
         {
             if (kvp.Value == mappingValue)
             {
@@ -334,7 +334,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
 
     private async Task VerifyHardwareConnectionAsync()
     {
-        if (_client == null || _playConfig == null)
+        if (_client == null || _configuration == null)
             return;
 
         if (!_client.IsConnected)
@@ -343,7 +343,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
         }
 
         Logger.LogInfo(LogSource, "Verifying hardware connection with INFO query on output channels...");
-        foreach (var kvp in _playConfig.OutputMappings)
+        foreach (var kvp in _configuration.OutputMappings)
         {
             if (kvp.Value != "None")
             {
