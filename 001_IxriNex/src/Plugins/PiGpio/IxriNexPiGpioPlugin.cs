@@ -41,7 +41,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
     // Held by a watchdog tick from its check to its send and by the release's send, so a tick
     // cannot send its keyed value after the release value.
     private readonly object _pttLock = new();
-    private bool _isStopping;
+    private bool _isStopped;
     private bool _disposed;
 
     // Events
@@ -122,8 +122,8 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
             return;
         }
 
-        // Defensive: reset stopping flag in case plugin was reused after previous shutdown
-        _isStopping = false;
+        // Defensive: reset stopped flag in case plugin was reused after previous shutdown
+        _isStopped = false;
 
         // Removing the handler before adding it keeps exactly one subscription across repeated
         // start calls, because StopAsync unsubscribes.
@@ -151,9 +151,9 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
 
     public async Task StopAsync()
     {
-        if (_isStopping)
+        if (_isStopped)
         {
-            return; // Already stopping, prevent duplicate calls
+            return; // Already stopped, prevent duplicate calls
         }
 
         IxriNex.Common.Logger.LogInfo(LogSource, "Stopping IxriNex-PiGpio plugin...");
@@ -178,7 +178,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
 
         // The flag is set only after all shutdown work finishes. A second call made while the
         // first is still awaiting gets past the guard.
-        _isStopping = true;
+        _isStopped = true;
         IxriNex.Common.Logger.LogInfo(LogSource, "IxriNex-PiGpio plugin stopped");
     }
 
@@ -190,7 +190,7 @@ public class IxriNexPiGpioPlugin : IGpioOutputPlugin
 
         // Dispose blocks for up to 5 seconds on StopAsync. After that it tears down the timer and
         // the client anyway, whether or not the stop finished.
-        if (!_isStopping)
+        if (!_isStopped)
         {
             try
             {
