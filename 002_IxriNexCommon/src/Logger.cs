@@ -133,14 +133,14 @@ namespace IxriNex.Common
                 string osversion = (Environment.Is64BitOperatingSystem) ? "64-Bit" : "32-bit";
 
 
-                int i = (int)_config.GlobalLogLevel;
+                int levelNumber = (int)_config.GlobalLogLevel;
                 // Only non-controller instances write the banner.
                 if (!_isController)
                 {
                     LogInfo(_moduleName, "***********************************************************************************");
                     LogInfo(_moduleName, $"Log started       : {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
                     LogInfo(_moduleName, $"Instance Number   : {instanceNum}");
-                    LogInfo(_moduleName, $"Log Level  (1-6)  : {i} - {_config.GlobalLogLevel}");
+                    LogInfo(_moduleName, $"Log Level  (1-6)  : {levelNumber} - {_config.GlobalLogLevel}");
                     LogInfo(_moduleName, "Logger Config File: " + _logConfigFQN);
                     LogInfo(_moduleName, "Log File          : " + _logfileFQN);
                     LogInfo(_moduleName, "Hostname          : " + Environment.MachineName);
