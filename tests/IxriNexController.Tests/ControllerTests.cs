@@ -84,7 +84,7 @@ public sealed class ControllerTests
     [Fact]
     public void MainWindowShowsTheBridgeStateSendsCommandsAndShowsTheLinkFailingWithoutTheOldState()
     {
-        using var window = new C();
+        using var window = new MainForm();
         var (listener, _) = Listen(Settings.ControllerPort);
         window.Show();
         var server = Wait(Accept(listener));

@@ -61,7 +61,7 @@ internal static class Program
         // before the first form is created.
         Application.SetColorMode(
             Settings.PeekDarkMode() ? SystemColorMode.Dark : SystemColorMode.Classic);
-        Application.Run(new C());
+        Application.Run(new MainForm());
     }
 
     /// <summary>

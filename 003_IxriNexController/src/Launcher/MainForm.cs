@@ -15,7 +15,7 @@ namespace Launcher;
 /// Stop and Restart, the device window and the registration codes dialog. Settings are saved when
 /// the device window closes and on exit, since the device window changes them in memory only.
 /// </summary>
-internal sealed class C : Form
+internal sealed class MainForm : Form
 {
     private const string ModuleName = "Controller";
 
@@ -29,7 +29,7 @@ internal sealed class C : Form
 
     private static string Host => string.IsNullOrEmpty(Settings.ControllerAltBridgeIpAddress) ? "127.0.0.1" : Settings.ControllerAltBridgeIpAddress;
 
-    public C()
+    public MainForm()
     {
         Logger.Initialize(-1);
         Settings.Initialize(0);
