@@ -41,7 +41,7 @@ public partial class RegistrationCodesForm : Form
         InitializeComponent();
         RefreshList(-1);
         UpdateButtons();
-        ThemeApplier.A((Control)this);
+        ThemeApplier.Apply((Control)this);
     }
 
     protected override void OnHandleCreated(EventArgs e)
@@ -49,7 +49,7 @@ public partial class RegistrationCodesForm : Form
         base.OnHandleCreated(e);
         // Applies the theme again once the native handle exists, since some settings only take
         // effect on a created handle.
-        ThemeApplier.A(this);
+        ThemeApplier.Apply(this);
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ internal sealed class MainForm : Form
         var layout = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
         layout.Controls.AddRange([_link, _bridge, _licence, buttons]);
         Controls.Add(layout);
-        ThemeApplier.A((Control)this);
+        ThemeApplier.Apply((Control)this);
 
         // Program.cs sets this event when a second copy starts.
         ThreadPool.RegisterWaitForSingleObject(_wake, (_, _) => BeginInvoke(new Action(() =>
@@ -63,7 +63,7 @@ internal sealed class MainForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        ThemeApplier.A(this);
+        ThemeApplier.Apply(this);
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)

@@ -17,14 +17,14 @@ internal static class ThemeApplier
     /// Colours the control and its children; a fore colour a control set itself (an error label's
     /// red) is kept.
     /// </summary>
-    public static void A(Control control)
+    public static void Apply(Control control)
     {
         control.BackColor = control is TextBoxBase or ListBox ? Surface : Background;
         if (control.ForeColor.IsSystemColor)
             control.ForeColor = TextPrimary;
         foreach (Control child in control.Controls)
-            A(child);
+            Apply(child);
     }
 
-    public static void A(Form form) => A((Control)form);
+    public static void Apply(Form form) => Apply((Control)form);
 }
