@@ -41,7 +41,7 @@ public partial class RegistrationCodesForm : Form
         InitializeComponent();
         RefreshList(-1);
         UpdateButtons();
-        ThemeApplier.Apply((Control)this);
+        ThemeApplier.Apply(this);
     }
 
     protected override void OnHandleCreated(EventArgs e)

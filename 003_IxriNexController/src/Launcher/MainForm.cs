@@ -44,7 +44,7 @@ internal sealed class MainForm : Form
         var layout = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
         layout.Controls.AddRange([_link, _bridge, _licence, buttons]);
         Controls.Add(layout);
-        ThemeApplier.Apply((Control)this);
+        ThemeApplier.Apply(this);
 
         // Program.cs sets this event when a second copy starts.
         ThreadPool.RegisterWaitForSingleObject(_wake, (_, _) => BeginInvoke(new Action(() =>
