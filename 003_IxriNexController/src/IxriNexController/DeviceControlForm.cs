@@ -241,7 +241,7 @@ public class DeviceControlForm : Form
                     if (screen.WorkingArea.IntersectsWith(windowBounds))
                     {
                         Location       = savedLocation;
-                        // Marking the position fixed stops ApplyConfig from moving the form when
+                        // Marking the position fixed stops ApplyDeviceData from moving the form when
                         // the first data arrives.
                         _positionFixed = true;
                         return;
@@ -529,7 +529,7 @@ public class DeviceControlForm : Form
             var message = WsMessageSerializer.Deserialize(json);
 
             if (message is WsDeviceData data)
-                SafeInvoke(() => ApplyConfig(data));
+                SafeInvoke(() => ApplyDeviceData(data));
             else if (message is WsDeviceControlConfig config)
                 SafeInvoke(() => ApplyDeviceConfig(config));
             else if (message is WsDeviceConnectionState state)
@@ -537,7 +537,7 @@ public class DeviceControlForm : Form
         }
     }
 
-    private void ApplyConfig(WsDeviceData data)
+    private void ApplyDeviceData(WsDeviceData data)
     {
         // Remove the startup "no devices" label permanently once real data arrives
         if (_messageLabel != null)
