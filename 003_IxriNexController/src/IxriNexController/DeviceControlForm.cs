@@ -797,38 +797,38 @@ public class DeviceControlForm : Form
         if (_horizontal)
         {
             // ---- Horizontal: place side-by-side, size for widest layout ----
-            var totalWidth = 2;
+            var totalWidth = EdgePadding;
             var maxHeight  = 0;
             var maxPanelWidth = 0;
             foreach (var p in visiblePanels)
             {
-                totalWidth += p.Width + 2;
+                totalWidth += p.Width + PanelGap;
                 maxHeight   = Math.Max(maxHeight, p.Height);
                 maxPanelWidth = Math.Max(maxPanelWidth, p.Width);
             }
 
             // This is 2 px of left padding plus each width with a 2 px gap. Example: panels 100
             // and 120 wide give 2 + 102 + 122 = 226.
-            totalWidth = totalWidth - 2 + 2;
+            totalWidth = totalWidth - PanelGap + EdgePadding;
             // The minimum is the widest panel plus 2 px each side, and never below
             // MinWidthVertical, so the user can narrow the form to one column.
             var minW       = Math.Max(maxPanelWidth + 4, MinWidthVertical);
-            MinimumSize = new Size(minW, 40);
+            MinimumSize = new Size(minW, MinHeight);
 
             // Panels are placed in a row when animating or when the row fits the current width.
             // Otherwise they are stacked inside the user's width.
             if (animate || totalWidth <= ClientSize.Width)
             {
-                var x = 2;
+                var x = EdgePadding;
                 foreach (var p in visiblePanels)
                 {
                     p.Location =  new Point(x, top);
-                    x          += p.Width + 2;
+                    x          += p.Width + PanelGap;
                 }
                 // Same example: x ends at 226, giving a width of 226. Heights 80 and 90 give 90 +
                 // 24 + 2 = 116.
-                var neededW = Math.Max(x - 2 + 2, MinWidthVertical);
-                var neededH = Math.Max(maxHeight + top + 2, MinHeight);
+                var neededW = Math.Max(x - PanelGap + EdgePadding, MinWidthVertical);
+                var neededH = Math.Max(maxHeight + top + EdgePadding, MinHeight);
 
                 // Without animation the width stays as the user set it unless it is below minW.
                 // The height always fits the content.
@@ -843,11 +843,11 @@ public class DeviceControlForm : Form
                 var maxW         = 4;
                 foreach (var p in visiblePanels)
                 {
-                    p.Location =  new Point(2, y);
-                    y          += p.Height + 2;
+                    p.Location =  new Point(EdgePadding, y);
+                    y          += p.Height + PanelGap;
                     maxW       =  Math.Max(maxW, p.Width + 4);
                 }
-                var neededH = Math.Max(y + 2, MinHeight);
+                var neededH = Math.Max(y + EdgePadding, MinHeight);
                 var applyW  = animate ? Math.Max(maxW, MinWidthVertical) : Math.Max(ClientSize.Width, minW);
                 ClientSize = new Size(applyW, neededH);
             }
@@ -855,20 +855,20 @@ public class DeviceControlForm : Form
         else
         {
             // ---- Vertical: place side-by-side, size to fit ----
-            var x       = 2;
+            var x       = EdgePadding;
             // In this mode animate has no effect. The form always fits the row exactly, and the
             // minimum width equals it.
-            var maxH    = top + 2;
+            var maxH    = top + EdgePadding;
             foreach (var p in visiblePanels)
             {
                 p.Location =  new Point(x, top);
-                x          += p.Width + 2;
-                maxH       =  Math.Max(maxH, p.Height + top + 2);
+                x          += p.Width + PanelGap;
+                maxH       =  Math.Max(maxH, p.Height + top + EdgePadding);
             }
-            var neededW = x - 2 + 2;
-            MinimumSize = new Size(neededW, 40);
+            var neededW = x - PanelGap + EdgePadding;
+            MinimumSize = new Size(neededW, MinHeight);
             var applyW = neededW;
-            var neededH = Math.Max(maxH, 40);
+            var neededH = Math.Max(maxH, MinHeight);
             ClientSize = new Size(applyW, neededH);
         }
 
