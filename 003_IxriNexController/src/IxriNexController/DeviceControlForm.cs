@@ -833,8 +833,7 @@ public class DeviceControlForm : Form
                 // Without animation the width stays as the user set it unless it is below minW.
                 // The height always fits the content.
                 var applyW = animate ? neededW : Math.Max(ClientSize.Width, minW);
-                var applyH = neededH;
-                ClientSize = new Size(applyW, applyH);
+                ClientSize = new Size(applyW, neededH);
             }
             else
             {
@@ -867,9 +866,8 @@ public class DeviceControlForm : Form
             }
             var neededW = x - PanelGap + EdgePadding;
             MinimumSize = new Size(neededW, MinHeight);
-            var applyW = neededW;
             var neededH = Math.Max(maxH, MinHeight);
-            ClientSize = new Size(applyW, neededH);
+            ClientSize = new Size(neededW, neededH);
         }
 
         // The title bar and close button follow the new width here because Resize was suppressed.
