@@ -157,7 +157,6 @@ public class VitaMeterSender : IDisposable
 
         _udpSocket = socket;
         _ipAddress = ipAddress;
-        // The destination port is kept in _destinationPort, which SendAsync uses as the target port.
         _destinationPort = port;
     }
 
