@@ -89,7 +89,10 @@ public class DiscoveryTests
             Assert.Equal(4, changeCount);
             Assert.Equal("N0CALL", list["SN-A"].Callsign);
 
+            // As the service does: stop listening, so the last packet is fully handled, then clear and listen again.
+            await discovery.StopAsync();
             discovery.ClearDiscoveredRadios();
+            await discovery.StartAsync();
             await Send("SN-B");
             Assert.Equal("SN-B", await Within(first));
         }
